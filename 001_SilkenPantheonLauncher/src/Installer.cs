@@ -354,7 +354,7 @@ namespace SilkenPantheon.Launcher
         {
             // The trailing separator is forced so that a sibling folder like game2 can't pass the
             // prefix test for game.
-            string root = Path.GetFullPath(game).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(game).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // GetFullPath resolves "..", so an entry like ../x.dll ends outside the root and
             // throws. Uninstall also passes recorded paths through here, so a recorded path that
             // leaves the folder stops the uninstall.

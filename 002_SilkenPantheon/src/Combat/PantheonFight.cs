@@ -254,7 +254,7 @@ public static class PantheonFight
     }
 
     /// <summary>
-    /// Null when the plugin instance is missing, in which case callers fall back to GodMode.None.
+    /// Null when the plugin instance is missing, in which case callers fall back to GodMode.Off.
     /// </summary>
     private static PantheonConfig Config => SilkenPantheonPlugin.Instance?.Settings;
 
@@ -870,7 +870,7 @@ public static class PantheonFight
             returning = false;
             won = false;
             godUsed = false;
-            ApplyGodMode(Config?.GodMode.Value ?? GodMode.None);
+            ApplyGodMode(Config?.GodMode.Value ?? GodMode.Off);
 
             var pd = PlayerData.instance;
             // The boss's defeat flag and first-fight flags are cleared and its world flags set, so
@@ -1261,7 +1261,7 @@ public static class PantheonFight
             LastRestoredFields = snapshot?.Restore() ?? 0;
         }
         catch (Exception e) { Log.Error($"Restauration de l'instantané : {e}"); }
-        bool god = godUsed || (Config?.GodMode.Value ?? GodMode.None) != GodMode.None;
+        bool god = godUsed || (Config?.GodMode.Value ?? GodMode.Off) != GodMode.Off;
         float? time = outcome == FightOutcome.Victory && TimerStarted ? TimerValue : null;
         int hp = seenHp;
         Reset();
@@ -1452,7 +1452,7 @@ public static class PantheonFight
 
     /// <summary>
     /// Saves the original state only the first time, so later changes within the fight never
-    /// overwrite it. GodMode.None restores that saved state.
+    /// overwrite it. GodMode.Off restores that saved state.
     /// </summary>
     private static void ApplyGodMode(GodMode mode)
     {
@@ -1463,7 +1463,7 @@ public static class PantheonFight
             GodMode.Invincible => CheatManager.InvincibilityStates.FullInvincible,
             _ => cheatBefore.Value,
         };
-        if (mode != GodMode.None)
+        if (mode != GodMode.Off)
         {
             godUsed = true;
             Log.Info($"Mode dieu {mode} actif pour ce combat (pas de marque).");

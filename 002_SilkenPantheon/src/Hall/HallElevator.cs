@@ -159,7 +159,7 @@ public sealed class HallElevator : MonoBehaviour
 
             HallKit.Put(call.transform, "light_effect_v02",
                 new Vector3(col.bounds.center.x, col.bounds.max.y - 0.8f, 0.5f),
-                0.2f, align: Align.Center, color: new Color(1f, 0.86f, 0.62f, 0.5f));
+                0.2f, align: Align.Center, tint: new Color(1f, 0.86f, 0.62f, 0.5f));
 
             // L'emblème de l'étage au-dessus de la colonne, côté droit
             // seulement.

@@ -68,10 +68,10 @@ internal static class HallEmblem
 
         if (earned != Tier.None)
         {
-            go.AddComponent<AltarGlow>().Configure(0.95f);
+            go.AddComponent<AltarGlow>().Configure(0.95f, 0f);
             HallKit.Put(go.transform.parent, "light_effect_v02",
                 anchor + new Vector3(0f, 0f, 0.1f), 0.32f, align: Align.Center,
-                color: HallStatue.MarkColor(earned) * new Color(1f, 1f, 1f, 0.5f));
+                tint: HallStatue.MarkColor(earned) * new Color(1f, 1f, 1f, 0.5f));
         }
 
         Log.Debug($"Emblème de l'étage {act} : {earned}.");

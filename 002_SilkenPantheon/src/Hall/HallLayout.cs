@@ -83,7 +83,7 @@ namespace SilkenPantheon.Hall
 
         // Marches d'un conduit, du bas vers le haut, alternant entre le bord extérieur
         // et le bord intérieur de la bande.
-        public static IEnumerable<(float x0, float x1, float top)> Ledges(ShaftSide side)
+        public static IEnumerable<(float Left, float Right, float Top)> Ledges(ShaftSide side)
         {
             // Even steps sit at the band edge nearer the cabin and odd steps at the outer wall:
             // 10.8 and 8 on the left, 152 and 154.8 on the right.

@@ -65,10 +65,10 @@ internal static class EmblemScenario
             yield return new WaitForSecondsRealtime(0.4f);
         }
 
-        // Reloads from file, then floor 2 must compute as Untouched, since no Act II boss was
+        // Reloads from file, then floor 2 must compute as None, since no Act II boss was
         // marked.
         Core.Progress.Reload();
-        if (Core.Progress.FloorTier(2) != Core.Tier.Untouched)
+        if (Core.Progress.FloorTier(2) != Core.Tier.None)
             t.Fail($"emblème de l'Acte II sans aucune marque : {Core.Progress.FloorTier(2)}");
         t.WatchGameErrors(false);
     }

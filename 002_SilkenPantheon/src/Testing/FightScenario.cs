@@ -583,7 +583,7 @@ internal static class FightScenario
 
             // Up to 60 s for Finished to report an outcome, whether won or lost.
             for (waited = 0f; outcome == null && waited < 60f; waited += Time.unscaledDeltaTime) yield return null;
-            var expected = victory ? FightOutcome.Won : FightOutcome.Lost;
+            var expected = victory ? FightOutcome.Victory : FightOutcome.Defeat;
             if (outcome != expected)
             { t.Fail($"{label} : issue {outcome?.ToString() ?? "aucune"} au lieu de {expected} (scène : {gm.sceneName})"); yield break; }
 

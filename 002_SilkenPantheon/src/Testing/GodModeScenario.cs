@@ -208,7 +208,7 @@ internal static class GodModeScenario
             var best = Progress.Best(boss.id);
             // Passing requires a Victory outcome, no stored best tier, the game's invincibility
             // restored to its earlier value, and the heroine back in the hall.
-            if (outcome != FightOutcome.Victory || best != Tier.Locked
+            if (outcome != FightOutcome.Victory || best != Tier.None
                 || CheatManager.Invincibility != invincibilityBefore || !Hall.HallSession.InHall)
             {
                 t.Fail($"{label} : issue {outcome?.ToString() ?? "aucune"}, marque {best}, "

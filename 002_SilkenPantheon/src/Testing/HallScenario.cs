@@ -63,7 +63,7 @@ internal static class HallScenario
         var sortBefore = GameCameras.instance.mainCamera.transparencySortMode;
         // This is turned on here and turned off with false once the return trip is done, so it
         // brackets the whole hall visit.
-        t.WatchGameErrors();
+        t.WatchGameErrors(true);
         yield return EnterHall(t);
         if (t.Failed) yield break;
         var hero = GameManager.instance.hero_ctrl;
@@ -220,7 +220,7 @@ internal static class HallScenario
         yield return t.GoToScene("Belltown", "right2", 60);
         yield return EnterHall(t);
         if (t.Failed) yield break;
-        t.WatchGameErrors();
+        t.WatchGameErrors(true);
         var hero = GameManager.instance.hero_ctrl;
         // Each act is visited at five fixed x positions, and the captures are named from the act
         // and the rounded x.

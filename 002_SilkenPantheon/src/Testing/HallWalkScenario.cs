@@ -40,7 +40,7 @@ internal static class HallWalkScenario
         yield return t.GoToScene("Belltown", "right2", 60);
         yield return HallScenario.EnterHall(t);
         if (t.Failed) yield break;
-        t.WatchGameErrors();
+        t.WatchGameErrors(true);
         var hero = GameManager.instance.hero_ctrl;
 
         foreach (var lift in new[] { HallElevator.LeftInstance, HallElevator.Instance })
@@ -165,7 +165,7 @@ internal static class HallWalkScenario
     {
         // The 0.2 second wait lets Moving become true before the loop reads it. Unlike WaitStill,
         // this loop has no time limit.
-        elevator.GoTo(act);
+        elevator.GoTo(act, false);
         yield return new WaitForSecondsRealtime(0.2f);
         while (elevator.Moving) yield return null;
         yield return new WaitForSecondsRealtime(0.3f);

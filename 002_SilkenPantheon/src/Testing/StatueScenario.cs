@@ -220,7 +220,7 @@ internal static class StatueScenario
         File.WriteAllText(progressFile, "{ pas du json");
         Progress.Reload();
         t.Step("fichier abîmé : marque lue " + Progress.Best(s.first.Boss.id) + ", copie .bad " + File.Exists(progressFile + ".bad"));
-        if (Progress.Best(s.first.Boss.id) != Tier.Normal || !File.Exists(progressFile + ".bad")) t.Fail("fichier abîmé mal géré");
+        if (Progress.Best(s.first.Boss.id) != Tier.None || !File.Exists(progressFile + ".bad")) t.Fail("fichier abîmé mal géré");
 
         // Le réglage dev « tout débloquer » : le carnet du joueur n'est pas touché.
         config.UnlockAllStatues.Value = true;

@@ -37,7 +37,7 @@ internal static class TestSandbox
             throw new InvalidOperationException("Test automatique lancé sans --sp-saves : arrêt par sécurité.");
         Directory.CreateDirectory(SaveDir);
         Active = true;
-        harmony.PatchAll(typeof(SandboxPatches));
+        harmony.CreateClassProcessor(typeof(SandboxPatches)).Patch();
         Log.Info("[test] sauvegardes redirigées vers " + SaveDir + ", succès désactivés.");
     }
 

@@ -276,7 +276,7 @@ public sealed class PantheonMenu : MonoBehaviour
         }
     }
 
-    private static Image Image(string name, Transform parent, Color color)
+    internal static Image Image(string name, Transform parent, Color color)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
@@ -287,7 +287,7 @@ public sealed class PantheonMenu : MonoBehaviour
         return image;
     }
 
-    private static TextMeshProUGUI Text(string name, Transform parent, string text, TMP_FontAsset? font, float size, Color color)
+    internal static TextMeshProUGUI Text(string name, Transform parent, string text, TMP_FontAsset? font, float size, Color color)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
@@ -303,7 +303,7 @@ public sealed class PantheonMenu : MonoBehaviour
         return t;
     }
 
-    private static void Stretch(RectTransform rt)
+    internal static void Stretch(RectTransform rt)
     {
         rt.anchorMin = Vector2.zero;
         rt.anchorMax = Vector2.one;
