@@ -49,7 +49,11 @@ public class HeroController : MonoBehaviour
     public void RelinquishControl() => acceptingInput = false;
     public void RegainControl() => acceptingInput = true;
     public void AffectedByGravity(bool gravityApplies) => Body.bodyType = gravityApplies ? RigidbodyType2D.Dynamic : RigidbodyType2D.Kinematic;
-    public void SetHeroParent(Transform newParent) => transform.SetParent(newParent, true);
+    public void SetHeroParent(Transform newParent)
+    {
+        transform.SetParent(newParent, true);
+        if (newParent == null) DontDestroyOnLoad(gameObject);
+    }
     public void AddSilk(int amount, bool heroEffect) => PlayerData.instance.silk = Mathf.Min(PlayerData.instance.silk + amount, PlayerData.instance.silkMax);
     public void RefreshSilk() => PlayerData.instance.silk = Mathf.Min(PlayerData.instance.silk, PlayerData.instance.silkMax);
     public void ResetSaltEffect() { }

@@ -24,9 +24,10 @@ public class PlayerData
     public List<string> scenesEncounteredBench = new List<string>();
     /// <summary>Journal kills by record name: what EnemyJournalRecord.KillCount reads.</summary>
     public Dictionary<string, int> journalKills = new Dictionary<string, int>();
-    public List<string> unlockedTools = new List<string>(), unlockedCrests = new List<string>();
+    /// <summary>Owned tools, and unlocked crests, by name.</summary>
+    public List<string> Tools = new List<string>(), ToolEquips = new List<string>();
 
-    public int CurrentMaxHealth => maxHealth;
+    [Newtonsoft.Json.JsonIgnore] public int CurrentMaxHealth => maxHealth;
 
     public bool GetBool(string boolName) => (bool)Field(boolName).GetValue(this);
     public void SetBool(string boolName, bool value) => Field(boolName).SetValue(this, value);
@@ -117,16 +118,16 @@ public class ToolItem
     public enum PopupFlags { None }
     public string name;
     private ToolItem getReplaces;
-    public bool IsUnlocked => PlayerData.instance.unlockedTools.Contains(name);
-    public void Unlock(System.Action afterPrompt, PopupFlags popup) { if (!IsUnlocked) PlayerData.instance.unlockedTools.Add(name); }
+    public bool IsUnlocked => PlayerData.instance.Tools.Contains(name);
+    public void Unlock(System.Action afterPrompt, PopupFlags popup) { if (!IsUnlocked) PlayerData.instance.Tools.Add(name); }
 }
 
 public class ToolCrest
 {
     public string name;
     public bool IsHidden;
-    public bool IsUnlocked => PlayerData.instance.unlockedCrests.Contains(name);
-    public void Unlock() { if (!IsUnlocked) PlayerData.instance.unlockedCrests.Add(name); }
+    public bool IsUnlocked => PlayerData.instance.ToolEquips.Contains(name);
+    public void Unlock() { if (!IsUnlocked) PlayerData.instance.ToolEquips.Add(name); }
 }
 
 /// <summary>The game's tool and crest catalogue; the host or a test fills it.</summary>

@@ -79,18 +79,15 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Below(this, includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
-            var found = new List<T>();
             for (var t = tr; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.components.OfType<T>());
-            return found.ToArray();
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (var c in t.gameObject.components.OfType<T>()) return c;
+            return default;
         }
 
         static IEnumerable<GameObject> Below(GameObject go, bool inactive)

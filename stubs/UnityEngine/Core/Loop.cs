@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class EngineHost
     {
-        public const float FrameSeconds = 1f / 60f;
+        internal const float FrameSeconds = 1f / 60f;
 
         /// Runs one frame; returns false once Application.Quit() was called.
         public static bool RunFrame()
@@ -19,16 +19,14 @@ namespace UnityEngine
             Time.Advance();
             var behaviours = Object.Live.OfType<MonoBehaviour>().ToList();
             foreach (var b in behaviours)
-                if (!b.started && b.awake && !b.dead && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
-            foreach (var b in behaviours) if (b.started && !b.dead && b.isActiveAndEnabled) Send(b, "Update");
+                if (!b.started && b.awake && !b.dead && b.isActiveAndEnabled) { b.started = true; Messages.Send(b, "Start"); }
+            foreach (var b in behaviours) if (b.started && !b.dead && b.isActiveAndEnabled) Messages.Send(b, "Update");
             Loop.Resume(false);
-            foreach (var b in behaviours) if (b.started && !b.dead && b.isActiveAndEnabled) Send(b, "LateUpdate");
+            foreach (var b in behaviours) if (b.started && !b.dead && b.isActiveAndEnabled) Messages.Send(b, "LateUpdate");
             Loop.Resume(true);
             foreach (var d in Object.Doomed.Where(d => d.at <= Time.time).ToList()) { Object.Doomed.Remove(d); d.obj.Kill(); }
             return !Application.quitting;
         }
-
-        static void Send(MonoBehaviour b, string message) => Messages.Send(b, message);
     }
 
     public static class Time
@@ -52,7 +50,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log = 3, Exception }
 
     public static class Application
     {
@@ -72,8 +70,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message, null, LogType.Log);
-        public static void LogWarning(object message) => Application.Log(message, null, LogType.Warning);
         public static void LogError(object message) => Application.Log(message, null, LogType.Error);
         public static void LogException(Exception exception) => Application.Log(exception?.GetType().Name + ": " + exception?.Message, exception?.StackTrace, LogType.Exception);
     }
@@ -101,29 +97,11 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        internal bool loaded;
-        public float progress => isDone ? 1f : loaded ? 0.9f : 0f;
         public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Finish() { isDone = true; completed?.Invoke(this); }
-        internal static AsyncOperation Done() { var op = new AsyncOperation(); op.Finish(); return op; }
+        internal static AsyncOperation Done() => new AsyncOperation { isDone = true };
     }
 
     public sealed class Coroutine : YieldInstruction

@@ -10,15 +10,15 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
     {
         internal static readonly List<Object> Live = new List<Object>();
         static int nextId;
-        int id = ++nextId;
+        readonly int id = ++nextId;
         internal bool dead;
         string objectName;
 
@@ -47,22 +47,15 @@ namespace UnityEngine
             if (go != null) SceneManagement.SceneManager.Move(go.transform.root.gameObject, SceneManagement.SceneManager.DontDestroyScene);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Copy(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
-        {
-            var copy = Copy(original, parent, false);
-            var tr = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (tr != null) { tr.position = position; tr.rotation = rotation; }
-            return (T)copy;
-        }
+        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
 
-        static Object Copy(Object original, Transform parent, bool worldStays)
+        /// Copies a hierarchy and its components; references inside it point to the copies. The
+        /// copy keeps the original's world pose, or its local pose under the given parent.
+        static Object Copy(Object original, Transform parent)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            var srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null) { var clone = (Object)original.MemberwiseClone(); clone.Register(); clone.name = original.name + "(Clone)"; return clone; }
+            var srcGo = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject.cloning = true;
             GameObject go;
@@ -71,23 +64,22 @@ namespace UnityEngine
                 go = GameObject.CloneTree(srcGo, map);
                 go.name = srcGo.name + "(Clone)";
                 foreach (var pair in map.ToList())
-                    if (pair.Key is Component src && !(src is Transform)) CopyFields(src, (Component)pair.Value, map);
-                if (parent == null || worldStays) { go.transform.localPosition = srcGo.transform.position; go.transform.localRotation = srcGo.transform.rotation; }
-                if (parent != null) go.transform.SetParent(parent, worldStays);
+                    if (pair.Key is Component src) CopyFields(src, (Component)pair.Value, map);
+                if (parent == null) { go.transform.localPosition = srcGo.transform.position; go.transform.localRotation = srcGo.transform.rotation; }
+                else go.transform.SetParent(parent, false);
             }
             finally { GameObject.cloning = false; }
             GameObject.Wake(go);
             return original is Component c ? map[c] : go;
         }
 
-        void Register() { Live.Add(this); id = ++nextId; }
-
         static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             if (src is Behaviour b) ((Behaviour)dst).enabled = b.enabled;
-            for (var t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+            for (var t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    if (f.IsInitOnly || f.IsNotSerialized) continue;
                     var v = f.GetValue(src);
                     if (v is Object o && map.TryGetValue(o, out var m)) v = m;
                     else if (v is IList list && !(v is Array) && list.Cast<object>().Any(e => e is Object eo && map.ContainsKey(eo)))
@@ -107,15 +99,12 @@ namespace UnityEngine
         }
 
         static IEnumerable<T> InScenes<T>(bool inactive) where T : Object =>
-            Live.OfType<T>().Where(o => o is GameObject g ? g.scene.IsValid() && (inactive || g.activeInHierarchy)
-                : o is Component c && c.gameObject.scene.IsValid() && (inactive || (c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled))));
+            Live.OfType<T>().Where(o => (o as GameObject ?? (o as Component)?.gameObject) is GameObject g && g.scene.IsValid() && (inactive || g.activeInHierarchy));
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => InScenes<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             InScenes<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => InScenes<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => InScenes<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => InScenes<T>(false).FirstOrDefault();
         internal static T[] AllOf<T>() where T : Object => Live.OfType<T>().ToArray();
     }
 

@@ -17,16 +17,14 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene : IEquatable<Scene>
     {
-        internal sealed class Data { internal string name; internal int handle, buildIndex = -1; internal bool loaded; internal readonly List<GameObject> roots = new List<GameObject>(); }
+        internal sealed class Data { internal string name; internal int handle; internal bool loaded; internal readonly List<GameObject> roots = new List<GameObject>(); }
         internal Data data;
         internal Scene(Data data) { this.data = data; }
 
         public int handle => data?.handle ?? 0;
         public string name => data?.name;
-        public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => data != null && data.loaded;
-        public int rootCount => data?.roots.Count ?? 0;
         public GameObject[] GetRootGameObjects() => data?.roots.ToArray() ?? new GameObject[0];
         public bool Equals(Scene other) => data == other.data;
         public override bool Equals(object other) => other is Scene s && Equals(s);
@@ -43,7 +41,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly Scene DontDestroyScene = new Scene(new Scene.Data { name = "DontDestroyOnLoad", handle = -1, loaded = true });
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
         /// Raised while a loaded scene is being built, so a game can fill it by name; objects
         /// created by the handler go into that scene.
@@ -100,6 +97,7 @@ namespace UnityEngine.SceneManagement
             scene.data?.roots.Add(go);
         }
 
+        /// Loads at once (Unity finishes it in the next frame).
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
@@ -112,10 +110,9 @@ namespace UnityEngine.SceneManagement
         internal static IEnumerator LoadLater(AsyncOperation op, Action load)
         {
             yield return null;
-            op.loaded = true;
             while (!op.allowSceneActivation) yield return null;
             load();
-            op.Finish();
+            op.isDone = true;
         }
 
         internal static Scene Load(string sceneName, LoadSceneMode mode)
@@ -142,10 +139,8 @@ namespace UnityEngine.SceneManagement
             d.loaded = false;
             loaded.Remove(d);
             if (active == d) active = null;
-            sceneUnloaded?.Invoke(new Scene(d));
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.isLoaded || loaded.Count == 1) return null;
@@ -168,33 +163,33 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public enum AsyncOperationStatus { None, Succeeded, Failed }
 
+    /// Yielded in a coroutine, it waits until the operation ends.
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
-        internal sealed class State { internal TObject result; internal AsyncOperationStatus status; internal Exception error; internal bool released; internal Action<AsyncOperationHandle<TObject>> completed; }
+        internal sealed class State { internal TObject result; internal AsyncOperationStatus status; internal Exception error; internal bool released; }
         internal State state;
 
         public bool IsValid() => state != null && !state.released;
-        public bool IsDone => state != null && state.status != AsyncOperationStatus.None;
         public AsyncOperationStatus Status => state?.status ?? AsyncOperationStatus.None;
         public TObject Result => state != null ? state.result : default;
         public Exception OperationException => state?.error;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public event Action<AsyncOperationHandle<TObject>> Completed
+
+        internal static AsyncOperationHandle<TObject> Run(Func<TObject> work)
         {
-            add { if (IsDone) value(this); else state.completed += value; }
-            remove { state.completed -= value; }
+            var handle = new AsyncOperationHandle<TObject> { state = new State() };
+            Loop.Start(null, handle.Later(work));
+            return handle;
         }
 
-        internal void Finish(TObject result, Exception error)
+        IEnumerator Later(Func<TObject> work)
         {
-            state.result = result;
-            state.error = error;
-            state.status = error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-            state.completed?.Invoke(this);
+            yield return null;
+            try { state.result = work(); state.status = AsyncOperationStatus.Succeeded; }
+            catch (Exception e) { Debug.LogException(e); state.error = e; state.status = AsyncOperationStatus.Failed; }
         }
 
         object IEnumerator.Current => null;
-        bool IEnumerator.MoveNext() => !IsDone;
+        bool IEnumerator.MoveNext() => Status == AsyncOperationStatus.None;
         void IEnumerator.Reset() { }
     }
 }
@@ -203,15 +198,7 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
 {
     public struct SceneInstance
     {
-        internal AsyncOperation activation;
-        internal Scene scene;
-        public Scene Scene => scene;
-
-        public AsyncOperation ActivateAsync()
-        {
-            if (activation != null) { activation.allowSceneActivation = true; return activation; }
-            return AsyncOperation.Done();
-        }
+        public Scene Scene { get; internal set; }
     }
 }
 
@@ -219,44 +206,20 @@ namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
     {
+        /// The key is a scene's address, "Scenes/" plus its name; the scene loads on the next frame.
         public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100)
         {
-            var handle = new AsyncOperationHandle<SceneInstance> { state = new AsyncOperationHandle<SceneInstance>.State() };
-            string name = key?.ToString() ?? "";
+            string name = key.ToString();
             name = name.Substring(name.LastIndexOf('/') + 1);
-            if (name.EndsWith(".unity")) name = name.Substring(0, name.Length - 6);
-            var op = new AsyncOperation { allowSceneActivation = activateOnLoad };
-            Loop.Start(null, Run(handle, op, name, loadMode));
-            return handle;
+            return AsyncOperationHandle<SceneInstance>.Run(() => new SceneInstance { Scene = SceneManager.Load(name, loadMode) });
         }
 
-        static IEnumerator Run(AsyncOperationHandle<SceneInstance> handle, AsyncOperation op, string name, LoadSceneMode mode)
-        {
-            yield return null;
-            if (!op.allowSceneActivation) handle.Finish(new SceneInstance { activation = op }, null);
-            while (!op.allowSceneActivation) yield return null;
-            Scene scene;
-            try { scene = SceneManager.Load(name, mode); }
-            catch (Exception e) { Debug.LogException(e); handle.Finish(default, e); yield break; }
-            op.Finish();
-            if (handle.IsDone) handle.state.result.scene = scene;
-            else handle.Finish(new SceneInstance { scene = scene }, null);
-        }
-
-        public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(AsyncOperationHandle<SceneInstance> handle, bool autoReleaseHandle = true)
-        {
-            var result = new AsyncOperationHandle<SceneInstance> { state = new AsyncOperationHandle<SceneInstance>.State() };
-            Loop.Start(null, Unload(handle, result, autoReleaseHandle));
-            return result;
-        }
-
-        static IEnumerator Unload(AsyncOperationHandle<SceneInstance> handle, AsyncOperationHandle<SceneInstance> result, bool release)
-        {
-            yield return null;
-            var scene = handle.Result.Scene;
-            SceneManager.UnloadNow(scene);
-            if (release && handle.state != null) handle.state.released = true;
-            result.Finish(handle.Result, null);
-        }
+        public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(AsyncOperationHandle<SceneInstance> handle, bool autoReleaseHandle = true) =>
+            AsyncOperationHandle<SceneInstance>.Run(() =>
+            {
+                SceneManager.UnloadNow(handle.Result.Scene);
+                if (autoReleaseHandle) handle.state.released = true;
+                return handle.Result;
+            });
     }
 }
