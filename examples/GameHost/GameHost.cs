@@ -1,11 +1,12 @@
 /*
  * The game host: does the game's and BepInEx's part for the mod, with the stand-ins. Boot creates
  * the game's kept singletons (GameManager, UIManager, PlayerData, HeroController, GameCameras),
- * opens the title scene (the UIManager at the main menu), creates each [BepInPlugin] type of Silksong.ModMenu.dll and then
- * of SilkenPantheon.dll as BepInEx does (config under <folder>/BepInEx/config, each plug-in on its
- * own kept GameObject), and only then the desktop platform, so the mod's test sandbox sees its
- * Awake. Run plays frames until Application.Quit() or the frame limit. The plug-ins read the
- * host's command line themselves (--sp-autotest=..., --sp-saves=..., --sp-out=...).
+ * opens the title scene (the UIManager at the main menu), creates each [BepInPlugin] type of
+ * Silksong.ModMenu.dll and then of SilkenPantheon.dll as BepInEx does (config under
+ * <folder>/BepInEx/config, each plug-in on its own kept GameObject), and only then the desktop
+ * platform, so the mod's test sandbox sees its Awake. Run plays frames until Application.Quit()
+ * or the frame limit. The plug-ins read the host's command line themselves (--sp-autotest=...,
+ * --sp-saves=..., --sp-out=...).
  *
  *   GameHost [FOLDER] [--frames=N] [--sp-...]
  */

@@ -38,9 +38,8 @@ internal static class World
     {
         if (booted) return;
         booted = true;
-        Directory.CreateDirectory(Root);
         // The desktop platform keeps its saves under the user's application data folder.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "appdata"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
         BepInEx.Logging.Logger.Listeners.Add(new Listener());
         SceneManager.sceneBuilding += scene => { if (Content.TryGetValue(scene.name, out var fill)) fill(scene); };
         Content["Belltown"] = Belltown;
@@ -61,7 +60,7 @@ internal static class World
     {
         for (int i = 0; !done(); i++)
         {
-            Assert.True(i < limit, "not reached: " + what);
+            if (i == limit) Assert.Fail("not reached: " + what + "\n" + string.Join("\n", Log.Skip(Log.Count - 12)));
             Frames(1);
         }
     }

@@ -70,8 +70,7 @@ public class GameManager : MonoBehaviour
 
     IEnumerator Transition(SceneLoadInfo info)
     {
-        var leaving = Enumerable.Range(0, SceneManager.sceneCount).Select(SceneManager.GetSceneAt)
-            .Where(s => s.isLoaded && s.name != "DontDestroyOnLoad").ToList();
+        var leaving = Enumerable.Range(0, SceneManager.sceneCount).Select(SceneManager.GetSceneAt).ToList();
         if (hero_ctrl != null) { hero_ctrl.isHeroInPosition = false; hero_ctrl.cState.transitioning = true; }
         var load = new SceneLoad(this, info.SceneName) { IsUnloadAssetsRequired = info.AlwaysUnloadUnusedAssets };
         SceneTransitionBegan?.Invoke(load);

@@ -85,12 +85,18 @@ public class PersistentIntItem : MonoBehaviour
     public bool TryGetValue(out int value) => SceneData.instance.PersistentInts.TryGetValue(gameObject.scene.name, name, out value);
 }
 
-/// <summary>A journal entry; its kill count lives in PlayerData.</summary>
+/// <summary>A journal entry; its kill count lives in PlayerData. The game's art is missing here: its picture is a blank placeholder.</summary>
 public class EnemyJournalRecord
 {
     public readonly string name;
     public Sprite EnemySprite, IconSprite;
-    public EnemyJournalRecord(string name) { this.name = name; }
+
+    public EnemyJournalRecord(string name)
+    {
+        this.name = name;
+        EnemySprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0f), 64f);
+    }
+
     public int KillCount => PlayerData.instance.journalKills.TryGetValue(name, out int n) ? n : 0;
 }
 
