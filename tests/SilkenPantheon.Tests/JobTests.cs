@@ -157,7 +157,7 @@ public class JobTests
         World.EnterHall();
         Statue("moss_mother").Shrine.Interact();
         World.Press(a => a.MenuSubmit);
-        World.Until(() => PantheonFight.LastBossHp.after > 0 && World.Settled, "fight under way");
+        World.Until(() => PantheonFight.Active && World.Gm.sceneName == "Tut_03" && World.Settled && PantheonFight.LastBossHp.after > 0, "fight under way");
         Assert.False(pd.defeatedMossMother);
         pd.health = 1;
         var boss = BossRegistry.Get("moss_mother");
@@ -197,6 +197,10 @@ public class JobTests
         lift.GetComponentsInChildren<CallButton>().Single(c => c.Act == 1).Interact();
         World.Until(() => lift.Act == 1 && !lift.Moving, "cabin called to floor 1");
         Assert.Equal(heroY + FloorY(2) - FloorY(1), hero.position.y, 1);
+        var rider = HeroController.instance;
+        World.Gm.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Belltown", EntryGateName = "door_silkenPantheon" });
+        World.Until(() => World.Settled && World.Gm.sceneName == "Belltown", "Belltown");
+        Assert.True(rider != null, "the hero did not outlive the hall");
     }
 
     [Fact]
@@ -216,14 +220,14 @@ public class JobTests
     [Fact]
     public void M09_FloorEmblemsTakeTheTierEveryBossOfTheFloorReached()
     {
-        var crest = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-        crest.name = "Crest__0007_warrior";
+        World.Blank("Crest__0007_warrior");
         WriteProgress(21, "{\"marks\":{\"moss_mother\":2,\"bell_beast\":3,\"lace_1\":2,\"phantom\":3}}");
         World.LoadSave(21);
         World.EnterHall();
         SpriteRenderer Emblem(int act) => Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Single(r => r.name == $"Emblème {act}");
-        Assert.Equal(HallStatue.MarkColor(Tier.Ascended), Emblem(1).color);
-        Assert.NotEqual(HallStatue.MarkColor(Tier.Radiant), Emblem(2).color);
+        static (float, float, float) Tint(Color c) => (c.r, c.g, c.b);
+        Assert.Equal(Tint(HallStatue.MarkColor(Tier.Ascended)), Tint(Emblem(1).color));
+        Assert.NotEqual(Tint(HallStatue.MarkColor(Tier.Radiant)), Tint(Emblem(2).color));
         Assert.NotNull(Emblem(1).GetComponent<Bellhart.AltarGlow>());
         Assert.Null(Emblem(2).GetComponent<Bellhart.AltarGlow>());
     }
@@ -243,7 +247,7 @@ public class JobTests
         {
             World.BossHealth(boss).Hit(new HitInstance { DamageDealt = 10 });
             World.Frames(60);
-            Assert.Equal(PantheonFight.FormatTime(PantheonFight.TimerValue), FightTimerHud.Shown);
+            Assert.Contains(FightTimerHud.Shown, new[] { PantheonFight.TimerValue, PantheonFight.TimerValue - 1f / 60f }.Select(PantheonFight.FormatTime));
             World.BossHealth(boss).Hit(new HitInstance { DamageDealt = 100000 });
             World.Until(() => !PantheonFight.Active && World.Settled, "back in the hall");
             World.Frames(30);

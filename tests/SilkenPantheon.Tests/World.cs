@@ -163,6 +163,17 @@ internal static class World
             },
         };
         new GameObject("Bench Marker").AddComponent<RespawnMarker>().transform.position = new Vector3(20f, 5.3f, 0f);
+        var statue = new GameObject("Belltown_0030_statue");
+        statue.transform.position = new Vector3(60f, 4f, 0.4f);
+        statue.AddComponent<SpriteRenderer>().sprite = Blank("Belltown_0030_statue");
+    }
+
+    /// <summary>A blank placeholder for a piece of the game's art.</summary>
+    internal static Sprite Blank(string name)
+    {
+        var sprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0f));
+        sprite.name = name;
+        return sprite;
     }
 
     internal static GameObject Solid(string name, Vector2 center, Vector2 size)

@@ -41,6 +41,7 @@ public class GameManager : MonoBehaviour
         DontDestroyOnLoad(gameObject);
         inputHandler = GetComponent<InputHandler>() ?? gameObject.AddComponent<InputHandler>();
         sceneName = SceneManager.GetActiveScene().name;
+        ToolItemManager.LoadCrestArt();
         SceneManager.sceneBuilding += CustomSceneManager.EnsureIn;
         SceneManager.activeSceneChanged += OnActiveSceneChanged;
     }

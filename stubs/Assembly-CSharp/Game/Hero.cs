@@ -58,6 +58,7 @@ public class HeroController : MonoBehaviour
     public void RefreshSilk() => PlayerData.instance.silk = Mathf.Min(PlayerData.instance.silk, PlayerData.instance.silkMax);
     public void ResetSaltEffect() { }
 
+    /// <summary>A hit: nothing while invincible, all health at boss level 2 (Radiant), and never below 1 under PreventDeath.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamage(GameObject go, CollisionSide damageSide, int damageAmount, HazardType hazardType,
         DamagePropertyFlags damagePropertyFlags = DamagePropertyFlags.None, bool ignoreCooldown = false)
@@ -67,6 +68,7 @@ public class HeroController : MonoBehaviour
         if (cState.dead || pd.isInvincible || cheat == CheatManager.InvincibilityStates.Invincible
             || cheat == CheatManager.InvincibilityStates.FullInvincible || cheat == CheatManager.InvincibilityStates.Shielded) return;
         OnTakenDamage?.Invoke();
+        if (BossSceneController.Instance != null && BossSceneController.Instance.BossLevel == 2) damageAmount = pd.health;
         pd.health = Mathf.Max(cheat == CheatManager.InvincibilityStates.PreventDeath ? 1 : 0, pd.health - damageAmount);
         if (pd.health == 0) StartCoroutine(Die(false, HeroDeathType.Normal));
     }

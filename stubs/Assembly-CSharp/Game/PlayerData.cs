@@ -94,7 +94,7 @@ public class EnemyJournalRecord
     public EnemyJournalRecord(string name)
     {
         this.name = name;
-        EnemySprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0f), 64f);
+        EnemySprite = ToolItemManager.Blank(name, new Vector2(0.5f, 0f));
     }
 
     public int KillCount => PlayerData.instance.journalKills.TryGetValue(name, out int n) ? n : 0;
@@ -144,6 +144,16 @@ public static class ToolItemManager
     public static IEnumerable<ToolItem> GetAllTools() => Tools;
     public static IEnumerable<ToolItem> GetUnlockedTools() => Tools.Where(t => t.IsUnlocked);
     public static IEnumerable<ToolCrest> GetAllCrests() => Crests;
+
+    /// <summary>The crests' art, loaded with the game. The art is missing here: each is a blank placeholder under its name.</summary>
+    internal static void LoadCrestArt() => Blank("Crest__0007_warrior", new Vector2(0.5f, 0.5f));
+
+    internal static Sprite Blank(string name, Vector2 pivot)
+    {
+        var sprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0, 0, 64, 64), pivot, 64f);
+        sprite.name = name;
+        return sprite;
+    }
 }
 
 public static class CollectableItemManager
