@@ -30,6 +30,7 @@ public static class GameHost
     /// <summary>Ten minutes of game time at 60 frames a second.</summary>
     public const int DefaultFrameLimit = 36000;
 
+    /// <summary>GameHost [FOLDER] [--frames=N]: boots with the config under FOLDER (else beside the program), then runs.</summary>
     public static int Main(string[] args)
     {
         string folder = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) ?? AppContext.BaseDirectory;
@@ -43,7 +44,7 @@ public static class GameHost
     }
 
     /// <summary>
-    /// Opens the title scene, creates the game's singletons, then every plug-in, then the platform.
+    /// Creates the game's singletons, opens the title scene, then creates every plug-in and the platform.
     /// The config files go to <paramref name="gameFolder"/>/BepInEx/config.
     /// </summary>
     public static void Boot(string gameFolder)
