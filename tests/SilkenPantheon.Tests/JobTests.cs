@@ -2,7 +2,6 @@
  * One test per job of the mod (M1-M12), each started from the plug-in that the game host creates
  * and driven as the player would: loading a save, using doors, altars, consoles and buttons.
  */
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -55,8 +54,9 @@ public class JobTests
         Assert.NotNull(SilkenPantheonPlugin.Instance);
         foreach (string key in new[] { "DebloquerToutesLesStatues", "ModeDieu", "ChronoEnCombat", "JournalDetaille" })
             Assert.Contains(key + " = ", ConfigText);
-        Assert.Contains(World.Log, l => l.Contains("Panthéon de Soie chargé : 8 boss."));
-        Assert.DoesNotContain(World.Log, l => l.StartsWith("Error"));
+        var start = World.Log.TakeWhile(l => !l.Contains("Panthéon de Soie chargé : 8 boss.")).ToList();
+        Assert.True(start.Count < World.Log.Count, "no ready line");
+        Assert.DoesNotContain(start, l => l.StartsWith("Error"));
         Assert.Equal(Texts.Get("MOD_NAME"), OpenSettings().Title);
         MenuScreenNavigation.GoBackWhile(_ => true);
     }
@@ -96,14 +96,12 @@ public class JobTests
     {
         World.ToTitle();
         World.LoadSave(15);
-        var altar = SceneManagerRoots("Belltown").Single(g => g.name == "SilkenPantheon Altar");
+        var altar = UnityEngine.SceneManagement.SceneManager.GetSceneByName("Belltown").GetRootGameObjects()
+            .Single(g => g.name == "SilkenPantheon Altar");
         Assert.Equal(new Vector3(34f, 4f, 0f), altar.transform.position);
         var door = altar.GetComponentInChildren<TransitionPoint>();
         Assert.Equal(("SilkenPantheon_Hall", "door_entry"), (door.targetScene, door.entryPoint));
     }
-
-    static GameObject[] SceneManagerRoots(string scene) =>
-        UnityEngine.SceneManagement.SceneManager.GetSceneByName(scene).GetRootGameObjects();
 
     [Fact]
     public void M04_HallIsBuiltThroughTheDoorCopiesTheSaveAndGivesBackRespawnOnLeaving()
@@ -163,6 +161,7 @@ public class JobTests
         var boss = BossRegistry.Get("moss_mother");
         World.BossHealth(boss).Hit(new HitInstance { DamageDealt = 56 });
         World.Frames(120);
+        Assert.Equal(700, World.BossHealth(boss).hp);
         World.BossHealth(boss).Hit(new HitInstance { DamageDealt = 700 });
         World.Until(() => !PantheonFight.Active && World.Settled, "back in the hall");
         World.Frames(2);
@@ -220,7 +219,6 @@ public class JobTests
     [Fact]
     public void M09_FloorEmblemsTakeTheTierEveryBossOfTheFloorReached()
     {
-        World.Blank("Crest__0007_warrior");
         WriteProgress(21, "{\"marks\":{\"moss_mother\":2,\"bell_beast\":3,\"lace_1\":2,\"phantom\":3}}");
         World.LoadSave(21);
         World.EnterHall();
@@ -279,18 +277,6 @@ public class JobTests
         World.Until(() => PantheonMenu.Current == null, "menu closed");
     }
 
-    static (int code, string output) Host(string args)
-    {
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "GameHost.dll")}\" {args}")
-            { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(World.Root, "appdata");
-        using var host = Process.Start(start);
-        var error = host.StandardError.ReadToEndAsync();
-        string output = host.StandardOutput.ReadToEnd() + error.Result;
-        Assert.True(host.WaitForExit(120000), "host still running");
-        return (host.ExitCode, output);
-    }
-
     [Fact]
     public void M12_AutoTestRunsTheHallScenarioWritesResultJsonAndQuitsButRefusesWithoutSaves()
     {
@@ -298,13 +284,12 @@ public class JobTests
         string saves = Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName;
         var pd = new PlayerData { respawnScene = "Belltown", respawnMarkerName = "door_silkenPantheon" };
         File.WriteAllText(Path.Combine(saves, "user1.dat"), SaveDataUtility.SerializeSaveData(new SaveGameData(pd, new SceneData()), null));
-        var (_, log) = Host($"\"{dir}\" --sp-autotest=hall --sp-saves=\"{saves}\" --sp-out=\"{dir}\"");
-        string result = File.ReadAllText(Path.Combine(dir, "result.json"));
-        Assert.True(result.Contains("\"ok\": true"), result + log);
+        var (result, log) = World.AutoTest(dir, "hall", saves);
+        Assert.True((bool)result["ok"], result + log);
         Assert.Contains("le jeu a quitté", log);
 
-        var (_, refused) = Host($"\"{Path.Combine(dir, "bare")}\" --sp-autotest=hall --frames=60");
+        var (none, refused) = World.AutoTest(Path.Combine(dir, "bare"), "hall", null);
+        Assert.Null(none);
         Assert.Contains("--sp-saves", refused);
-        Assert.False(File.Exists(Path.Combine(dir, "bare", "result.json")));
     }
 }

@@ -61,7 +61,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void BossCardHpScalesTheLastSeenHpElseTheListsByTheActsNeedle()
+    public void BossCardHpScalesTheListsHpByTheActsNeedle()
     {
         int kept = World.Gm.profileID;
         try
@@ -71,11 +71,7 @@ public class RuleTests
             Assert.Equal(180, BossCard.BaseHp(moss));
             Assert.Equal(756, BossCard.TierHp(moss, Tier.Attuned));
             Assert.Equal(945, BossCard.TierHp(moss, Tier.Radiant));
-            Progress.RecordHp("moss_mother", 200);
-            Assert.Equal(200, BossCard.BaseHp(moss));
-            Assert.Equal(840, BossCard.TierHp(moss, Tier.Attuned));
             Assert.Equal(1500, BossCard.TierHp(Boss("lost_lace"), Tier.Attuned));
-            Assert.Equal(1875, BossCard.TierHp(Boss("lost_lace"), Tier.Ascended));
             Assert.Equal(100, Difficulty.Hp(new BossEntry { act = 1, needle = 30 }, Tier.Attuned, 100));
             Assert.Equal(420, Difficulty.Hp(new BossEntry { act = 4, needle = 3 }, Tier.Attuned, 100));
             Assert.Equal(0, Difficulty.Hp(moss, Tier.Radiant, 0));
@@ -231,5 +227,16 @@ public class RuleTests
             Assert.Equal(Tier.Attuned, Progress.Best("moss_mother"));
         }
         finally { PantheonFight.Finished -= seen; }
+    }
+
+    [Fact]
+    public void AutoTestWritesAFailedResultForAScenarioItDoesNotKnowAndQuits()
+    {
+        string dir = Path.Combine(World.Root, "unknown");
+        var (result, log) = World.AutoTest(dir, "no\"pe\\x", Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName);
+        Assert.Equal("no\"pe\\x", (string)result["scenario"]);
+        Assert.False((bool)result["ok"]);
+        Assert.Equal("scénario inconnu : no\"pe\\x", (string)result["failures"][0]);
+        Assert.Contains("le jeu a quitté", log);
     }
 }

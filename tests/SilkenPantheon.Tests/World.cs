@@ -6,12 +6,14 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using HutongGames.PlayMaker;
+using Newtonsoft.Json.Linq;
 using SilkenPantheon.Combat;
 using SilkenPantheon.Core;
 using SilkenPantheon.Data;
-using HutongGames.PlayMaker;
 using SilkenPantheon.Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -38,6 +40,7 @@ internal static class World
     {
         if (booted) return;
         booted = true;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
         // The desktop platform keeps its saves under the user's application data folder.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
         BepInEx.Logging.Logger.Listeners.Add(new Listener());
@@ -93,7 +96,6 @@ internal static class World
     /// <summary>Goes into the hall through the altar's door in Belltown, as the player does.</summary>
     internal static void EnterHall()
     {
-        if (Gm.sceneName != "Belltown") LoadSave(1);
         Door("door_silkenPantheon").Interact();
         Until(() => Settled && Gm.sceneName == "SilkenPantheon_Hall", "hall");
     }
@@ -176,12 +178,12 @@ internal static class World
         return sprite;
     }
 
-    internal static GameObject Solid(string name, Vector2 center, Vector2 size)
+    /// <summary>Terrain (layer 8) with a box collider.</summary>
+    static void Solid(string name, Vector2 center, Vector2 size)
     {
         var go = new GameObject(name) { layer = 8 };
         go.transform.position = center;
         go.AddComponent<BoxCollider2D>().size = size;
-        return go;
     }
 
     /// <summary>Presses and releases one of the player's buttons.</summary>
@@ -194,8 +196,27 @@ internal static class World
         Frames(1);
     }
 
+    /// <summary>
+    /// Runs the game host in its own process with an automated test (its command line is the
+    /// test's switch); returns result.json (null when none was written) and what it printed.
+    /// </summary>
+    internal static (JObject result, string output) AutoTest(string dir, string scenario, string saves)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "GameHost.dll"), dir, "--frames=20000",
+                     "--sp-autotest=" + scenario, "--sp-out=" + dir, saves != null ? "--sp-saves=" + saves : "--sp-none" })
+            start.ArgumentList.Add(arg);
+        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(Root, "appdata");
+        using var host = Process.Start(start);
+        var error = host.StandardError.ReadToEndAsync();
+        string output = host.StandardOutput.ReadToEnd() + error.Result;
+        Assert.True(host.WaitForExit(120000), "host still running");
+        string file = Path.Combine(dir, "result.json");
+        return (File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null, output);
+    }
+
     sealed class Listener : BepInEx.Logging.ILogListener
     {
-        public void LogEvent(object sender, BepInEx.Logging.LogEventArgs e) { lock (Log) Log.Add(e.Level + " " + e.Data); }
+        public void LogEvent(object sender, BepInEx.Logging.LogEventArgs e) => Log.Add(e.Level + " " + e.Data);
     }
 }
