@@ -52,10 +52,9 @@ public sealed class SilkenPantheonPlugin : BaseUnityPlugin, IModMenuCustomElemen
         AutoTest.StartIfRequested(gameObject);
 
         // Un texte absent se verrait en jeu sous la forme « [CLÉ] » : on le signale au démarrage.
-        var keys = Texts.Keys.ToHashSet();
         var needed = HallLayout.Acts.Select(act => "FLOOR_" + act)
             .Concat(BossRegistry.All.Where(b => !string.IsNullOrEmpty(b.variant)).Select(b => "VARIANT_" + b.variant));
-        foreach (string key in needed.Where(k => !keys.Contains(k)))
+        foreach (string key in needed.Except(Texts.Keys))
             Log.Error($"Texte manquant : {key}");
         Log.Info($"Panthéon de Soie chargé : {BossRegistry.All.Count} boss.");
     }

@@ -16,13 +16,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 

@@ -83,19 +83,19 @@ namespace Silksong.ModMenu.Elements
     {
         public MenuText LabelText { get; }
         public MenuText DescriptionText { get; }
-        public ChoiceModel<T> Model { get; }
+        private readonly ChoiceModel<T> model;
         public event Action<T> OnValueChanged;
 
         public ChoiceElement(string label, ChoiceModel<T> model, string description)
         {
             LabelText = new MenuText(label);
             DescriptionText = new MenuText(description);
-            Model = model;
+            this.model = model;
             model.OnValueChanged += value => OnValueChanged?.Invoke(value);
         }
 
         /// <summary>The chosen value; setting it is the player's choice.</summary>
-        public T Value { get => Model.Value; set => Model.Value = value; }
+        public T Value { get => model.Value; set => model.Value = value; }
     }
 }
 

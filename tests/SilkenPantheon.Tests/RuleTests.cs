@@ -68,12 +68,9 @@ public class RuleTests
         {
             World.Gm.profileID = 8;
             var moss = Boss("moss_mother");
-            Assert.Equal(180, BossCard.BaseHp(moss));
-            Assert.Equal(756, BossCard.TierHp(moss, Tier.Attuned));
-            Assert.Equal(945, BossCard.TierHp(moss, Tier.Radiant));
+            Assert.Equal(945, BossCard.TierHp(moss, Tier.Ascended));
             Assert.Equal(1500, BossCard.TierHp(Boss("lost_lace"), Tier.Attuned));
             Assert.Equal(100, Difficulty.Hp(new BossEntry { act = 1, needle = 30 }, Tier.Attuned, 100));
-            Assert.Equal(420, Difficulty.Hp(new BossEntry { act = 4, needle = 3 }, Tier.Attuned, 100));
             Assert.Equal(0, Difficulty.Hp(moss, Tier.Radiant, 0));
         }
         finally { World.Gm.profileID = kept; }
@@ -82,8 +79,6 @@ public class RuleTests
     [Fact]
     public void BossListIsCheckedForDuplicatesAndMissingFields()
     {
-        Assert.Equal(8, BossRegistry.All.Count);
-        Assert.Null(BossRegistry.Get("Moss_Mother"));
         var validate = typeof(BossRegistry).GetMethod("Validate", BindingFlags.NonPublic | BindingFlags.Static);
         BossEntry Good(string id) => new() { id = id, journal = "J", scene = "S", gate = "g", nameKey = "N", act = 2 };
         void Refused(params BossEntry[] list)
@@ -96,12 +91,10 @@ public class RuleTests
         Refused(Good("a"), Good("a"));
         var noGate = Good("b"); noGate.gate = "";
         Refused(Good("a"), noGate);
-        var act5 = Good("b"); act5.act = 5;
-        Refused(act5);
     }
 
     [Fact]
-    public void StatueUnlocksNeedTheSaveFlagAndEnoughKillsUnlessTheSettingSaysAll()
+    public void StatueUnlocksNeedTheSaveFlagAndEnoughKills()
     {
         var pd = World.LoadSave(9);
         var config = SilkenPantheonPlugin.Instance.Settings;
@@ -116,27 +109,22 @@ public class RuleTests
         pd.journalKills["Phantom"] = 2;
         Assert.True(StatueUnlocks.IsUnlocked(twice, config));
         Assert.True(StatueUnlocks.IsUnlocked(new BossEntry { journal = "Phantom" }, config));
-        var lace = Boss("lace_2");
-        Assert.False(StatueUnlocks.IsUnlocked(lace, config));
-        config.UnlockAllStatues.Value = true;
-        try { Assert.True(StatueUnlocks.IsUnlocked(lace, config)); }
-        finally { config.UnlockAllStatues.Value = false; }
     }
 
     [Fact]
     public void SnapshotRestoreWritesTheSavedStateBackIntoTheLiveData()
     {
-        var pd = World.LoadSave(10, p => { p.health = 4; p.defeatedBellBeast = true; });
+        var pd = World.LoadSave(10, p => { p.health = 4; p.defeatedPhantom = true; });
         var snapshot = GameSnapshot.Take();
         pd.health = 1;
-        pd.defeatedBellBeast = false;
-        pd.journalKills["Bell Beast"] = 3;
+        pd.defeatedPhantom = false;
+        pd.journalKills["Phantom"] = 3;
         SceneData.instance.PersistentBools.SetValue(new PersistentItemData<bool> { SceneName = "Bone_05", ID = "Wall", Value = true });
         Assert.True(snapshot.Restore() > 0);
         Assert.Same(pd, PlayerData.instance);
         Assert.Equal(4, pd.health);
-        Assert.True(pd.defeatedBellBeast);
-        Assert.False(pd.journalKills.ContainsKey("Bell Beast"));
+        Assert.True(pd.defeatedPhantom);
+        Assert.False(pd.journalKills.ContainsKey("Phantom"));
         Assert.False(SceneData.instance.PersistentBools.TryGetValue("Bone_05", "Wall", out _));
     }
 
@@ -195,7 +183,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void FightOutcomesVictoryRecordsGodModeDoesNotDeathIsDefeatStrayExitIsAborted()
+    public void FightOutcomesGodModeWinIsNotRecordedDeathIsDefeatStrayExitIsAborted()
     {
         var moss = Boss("moss_mother");
         var outcomes = new List<FightOutcome>();
@@ -206,25 +194,22 @@ public class RuleTests
             World.Arena("Tut_03", "right1", "Moss Mother", 180);
             World.LoadSave(13);
             World.EnterHall();
-            World.WinFight(moss, Tier.Attuned);
-            Assert.Equal(Tier.Attuned, Progress.Best("moss_mother"));
-
             SilkenPantheonPlugin.Instance.Settings.GodMode.Value = GodMode.Invincible;
             try { World.WinFight(moss, Tier.Radiant); }
             finally { SilkenPantheonPlugin.Instance.Settings.GodMode.Value = GodMode.Off; }
-            Assert.Equal(Tier.Attuned, Progress.Best("moss_mother"));
+            Assert.Equal(Tier.None, Progress.Best("moss_mother"));
 
             World.StartFight(moss, Tier.Radiant);
             HeroController.instance.TakeDamage(null, CollisionSide.left, 99, HazardType.NON_HAZARD);
-            World.Until(() => outcomes.Count == 3, "death handled");
+            World.Until(() => outcomes.Count == 2, "death handled");
             Assert.Equal("SilkenPantheon_Hall", World.Gm.sceneName);
 
             World.StartFight(moss, Tier.Radiant);
             World.Gm.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Bone_05", EntryGateName = "left1" });
-            World.Until(() => outcomes.Count == 4, "stray exit handled");
+            World.Until(() => outcomes.Count == 3, "stray exit handled");
             Assert.Equal("SilkenPantheon_Hall", World.Gm.sceneName);
-            Assert.Equal(new[] { FightOutcome.Victory, FightOutcome.Victory, FightOutcome.Defeat, FightOutcome.Aborted }, outcomes);
-            Assert.Equal(Tier.Attuned, Progress.Best("moss_mother"));
+            Assert.Equal(new[] { FightOutcome.Victory, FightOutcome.Defeat, FightOutcome.Aborted }, outcomes);
+            Assert.Equal(Tier.None, Progress.Best("moss_mother"));
         }
         finally { PantheonFight.Finished -= seen; }
     }

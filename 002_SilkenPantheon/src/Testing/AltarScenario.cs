@@ -46,10 +46,9 @@ internal static class AltarScenario
         var exit = TransitionPoint.TransitionPoints.FirstOrDefault(p => p.name == HallRoute.HallEntryGate);
         if (exit == null) { t.Fail("porte du hall introuvable"); yield break; }
         exit.Interact();
-        var gm = GameManager.instance;
-        for (var waited = 0f; (gm.sceneName != HallRoute.BellhartScene || gm.IsInSceneTransition || !gm.HasFinishedEnteringScene) && waited < 60f; waited += Time.unscaledDeltaTime)
-            yield return null;
+        yield return HallScenario.WaitScene(HallRoute.BellhartScene);
         yield return new WaitForSecondsRealtime(1f);
+        var gm = GameManager.instance;
         var hero = gm.hero_ctrl;
         altar = BellhartAltar.Current;
         // Within 2.5 units of the altar, as HallScenario checks it.

@@ -315,7 +315,7 @@ internal static class HallScenario
         while (elevator.Moving && waited < 20f) { waited += Time.unscaledDeltaTime; yield return null; }
     }
 
-    private static IEnumerator WaitScene(string scene)
+    internal static IEnumerator WaitScene(string scene)
     {
         var gm = GameManager.instance;
         float waited = 0f;

@@ -201,19 +201,16 @@ public class SceneLoad
         Complete?.Invoke();
         yield return null;
         StartCalled?.Invoke();
-        ScenePreloader.Cleanup();
         IsFinished = true;
         Finish?.Invoke();
     }
 }
 
-/// <summary>Prepares the next scene ahead of a transition; the stand-in only remembers its name.</summary>
+/// <summary>Prepares the next scene ahead of a transition; scenes here load at once, so there is nothing to prepare.</summary>
 public static class ScenePreloader
 {
-    static string pending;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SpawnPreloader(string sceneName) => pending = sceneName;
+    public static void SpawnPreloader(string sceneName) { }
 
-    public static void Cleanup() => pending = null;
+    public static void Cleanup() { }
 }

@@ -164,8 +164,7 @@ public class HealthManager : MonoBehaviour, IHitResponder
 /// <summary>A part of an enemy that passes the hits it gets to the enemy's health.</summary>
 public class ReceivedDamageProxy : MonoBehaviour, IHitResponder
 {
-    public HealthManager healthManager;
-    void IHitResponder.Hit(HitInstance damageInstance) => (healthManager != null ? healthManager : GetComponentInParent<HealthManager>())?.Hit(damageInstance);
+    void IHitResponder.Hit(HitInstance damageInstance) => GetComponentInParent<HealthManager>()?.Hit(damageInstance);
 }
 
 /// <summary>Hurts the hero on contact.</summary>

@@ -14,7 +14,7 @@ public class PlayerData
     public int silk, silkMax = 9, silkRegenMax, silkSpoolParts, nailUpgrades, ToolPouchUpgrades, ToolKitUpgrades;
     public bool isInvincible, atBench;
     public bool hasDash, hasBrolly, hasWalljump, hasDoubleJump, hasHarpoonDash, hasSuperJump, hasChargeSlash, hasNeedolin;
-    public bool defeatedMossMother, defeatedBellBeast, defeatedLace1, defeatedPhantom, defeatedConchflies, defeatedLace2,
+    public bool defeatedMossMother, defeatedPhantom, defeatedConchflies, defeatedLace2,
         defeatedTormentedTrobbio, defeatedLostLace;
     public bool UnlockedExtraBlueSlot, UnlockedExtraYellowSlot, SeenToolGetPrompt, SeenToolWeaponGetPrompt;
     public string respawnScene = "", respawnMarkerName = "", tempRespawnScene = "", tempRespawnMarker = "";
@@ -31,8 +31,6 @@ public class PlayerData
 
     public bool GetBool(string boolName) => (bool)Field(boolName).GetValue(this);
     public void SetBool(string boolName, bool value) => Field(boolName).SetValue(this, value);
-    public int GetInt(string intName) => (int)Field(intName).GetValue(this);
-    public void SetInt(string intName, int value) => Field(intName).SetValue(this, value);
 
     public void AddToMaxHealth(int amount) { maxHealthBase += amount; maxHealth += amount; }
     public void MaxHealth() => health = CurrentMaxHealth;

@@ -72,7 +72,7 @@ public class SceneAdditiveLoadConditional : MonoBehaviour
 /// <summary>Something the hero can use when standing in its trigger: a prompt shows over PromptMarker.</summary>
 public abstract class InteractableBase : MonoBehaviour
 {
-    public enum PromptLabels { Inspect, Speak, Enter, Leave, Challenge, OpenPromptText, SpeakPromptText }
+    public enum PromptLabels { Inspect, Enter, Leave, Challenge, OpenPromptText, SpeakPromptText }
 
     public Transform PromptMarker;
     public PromptLabels InteractLabel { get; set; }
@@ -131,11 +131,7 @@ public class RespawnMarker : MonoBehaviour
     public OverrideMapZone overrideMapZone;
 }
 
-public class OverrideMapZone
-{
-    public bool IsEnabled;
-    public MapZone Value;
-}
+public class OverrideMapZone { }
 
 public class RestBench : MonoBehaviour { }
 

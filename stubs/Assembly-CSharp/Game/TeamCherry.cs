@@ -20,5 +20,5 @@ namespace TeamCherry.Localization
 
 namespace TeamCherry.SharedUtils
 {
-    public class OverrideFloat { public bool IsEnabled; public float Value; }
+    public class OverrideFloat { }
 }

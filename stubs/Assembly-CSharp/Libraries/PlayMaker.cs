@@ -183,32 +183,6 @@ namespace HutongGames.PlayMaker
 
 namespace HutongGames.PlayMaker.Actions
 {
-    /// <summary>Waits the given game time, then sends finishEvent (when set) and finishes.</summary>
-    public class Wait : FsmStateAction
-    {
-        public FsmFloat time = new();
-        public FsmEvent finishEvent;
-        private float left;
-
-        public override void OnEnter()
-        {
-            left = time.Value;
-            if (left <= 0f) Done();
-        }
-
-        public override void OnUpdate()
-        {
-            left -= Time.deltaTime;
-            if (left <= 0f) Done();
-        }
-
-        private void Done()
-        {
-            Finish();
-            if (finishEvent != null) Fsm.Event(finishEvent.Name);
-        }
-    }
-
     /// <summary>Shows the boss's title card as the fight begins.</summary>
     public class DisplayBossTitle : FsmStateAction
     {

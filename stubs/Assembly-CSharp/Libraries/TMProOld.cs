@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace TMProOld
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextAlignmentOptions { TopLeft, Left, Center, Right }
 
     public class TMP_FontAsset : Object
     {

@@ -161,8 +161,6 @@ namespace UnityEngine
             }
             return Loop.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) Loop.Stop(routine.routine); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var r in routines.Where(r => r.top == routine).ToList()) Loop.Stop(r); }
         public void StopAllCoroutines() { foreach (var r in routines.ToList()) Loop.Stop(r); }
     }
 

@@ -1,15 +1,11 @@
-/* Stand-in for the Unity engine: UnityEngine.Events, the listener lists that game objects raise. */
-using System.Collections.Generic;
-
+/* Stand-in for the Unity engine: UnityEngine.Events, the listener lists that game objects raise.
+   Here no code adds a listener, so raising an event calls no one. */
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public class UnityEvent
     {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+        public void Invoke() { }
     }
 }

@@ -1,5 +1,5 @@
 /* Stand-in for the Unity engine: JsonUtility.ToJson, which writes an object's serialized fields
-   (public ones and those marked [SerializeField]) as JSON; a plain value gives "{}". */
+   (the public ones) as JSON; a plain value gives "{}". */
 using System;
 using System.Collections;
 using System.Globalization;
@@ -29,7 +29,7 @@ namespace UnityEngine
             for (var t = obj.GetType(); t != null && t != stop && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType) types.Insert(0, t);
             foreach (var f in types.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)))
             {
-                if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsNotSerialized || f.IsInitOnly) continue;
+                if (!f.IsPublic || f.IsNotSerialized || f.IsInitOnly) continue;
                 if (!first) sb.Append(',');
                 first = false;
                 sb.Append('"').Append(f.Name).Append("\":");

@@ -115,10 +115,10 @@ namespace UnityEngine
     sealed class Routine
     {
         internal MonoBehaviour owner;
-        internal IEnumerator top;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waiting;
         internal float until;
+        internal int frame;
         internal bool done;
     }
 
@@ -129,7 +129,7 @@ namespace UnityEngine
         /// Starts a coroutine; engine work (scene loads) runs with no owner.
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator e)
         {
-            var r = new Routine { owner = owner, top = e };
+            var r = new Routine { owner = owner };
             r.stack.Push(e);
             owner?.routines.Add(r);
             running.Add(r);
@@ -141,10 +141,11 @@ namespace UnityEngine
         internal static void Stop(Routine r) { r.done = true; r.owner?.routines.Remove(r); running.Remove(r); }
 
         /// Resumes every coroutine whose wait is over; endOfFrame picks the WaitForEndOfFrame ones.
+        /// Other waits end no sooner than the next frame.
         internal static void Resume(bool endOfFrame)
         {
             foreach (var r in running.ToList())
-                if (!r.done && (r.waiting is WaitForEndOfFrame) == endOfFrame && Ready(r)) Step(r);
+                if (!r.done && (r.waiting is WaitForEndOfFrame) == endOfFrame && (endOfFrame || r.frame < Time.frameCount) && Ready(r)) Step(r);
         }
 
         static bool Ready(Routine r)
@@ -162,6 +163,7 @@ namespace UnityEngine
         static void Step(Routine r)
         {
             r.waiting = null;
+            r.frame = Time.frameCount;
             while (!r.done)
             {
                 if (r.owner != null && r.owner.dead) { Stop(r); return; }

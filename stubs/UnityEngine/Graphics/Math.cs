@@ -122,26 +122,6 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        /// Inverse of an affine matrix (last row 0 0 0 1), as TRS gives.
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                float a = m11 * m22 - m12 * m21, b = m12 * m20 - m10 * m22, c = m10 * m21 - m11 * m20;
-                float det = m00 * a + m01 * b + m02 * c, d = det == 0 ? 0 : 1f / det;
-                var r = new Matrix4x4
-                {
-                    m00 = a * d, m01 = (m02 * m21 - m01 * m22) * d, m02 = (m01 * m12 - m02 * m11) * d,
-                    m10 = b * d, m11 = (m00 * m22 - m02 * m20) * d, m12 = (m02 * m10 - m00 * m12) * d,
-                    m20 = c * d, m21 = (m01 * m20 - m00 * m21) * d, m22 = (m00 * m11 - m01 * m10) * d, m33 = 1
-                };
-                var t = r.MultiplyVector(new Vector3(m03, m13, m23));
-                r.m03 = -t.x; r.m13 = -t.y; r.m23 = -t.z;
-                return r;
-            }
-        }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var A = a.ToArray(); var B = b.ToArray(); var R = new float[16];
@@ -243,7 +223,6 @@ namespace UnityEngine
         public static float Exp(float p) => (float)Math.Exp(p);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;

@@ -46,8 +46,9 @@ namespace UnityEngine
         /// The ray is taken into the box's own space, where the distance along it stays the same.
         internal float? Cast(Vector2 origin, Vector2 dir, float distance)
         {
-            var inv = transform.localToWorldMatrix.inverse;
-            Vector2 o = inv.MultiplyPoint3x4(new Vector3(origin.x, origin.y, transform.position.z)), d = inv.MultiplyVector(dir);
+            float z = transform.position.z;
+            Vector2 o = transform.InverseTransformPoint(new Vector3(origin.x, origin.y, z));
+            Vector2 d = (Vector2)transform.InverseTransformPoint(new Vector3(origin.x + dir.x, origin.y + dir.y, z)) - o;
             float near = 0f, far = distance;
             for (int i = 0; i < 2; i++)
             {
