@@ -17,7 +17,6 @@ using SilkenPantheon.Data;
 using SilkenPantheon.Hall;
 using TMProOld;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace SilkenPantheon.UI;
 
@@ -31,7 +30,6 @@ public sealed class BossCard : MonoBehaviour
     /// cards.
     /// </summary>
     public static BossCard? Current { get; private set; }
-    private const float FadeSeconds = 0.18f;
     private const float RowHeight = 64f;
     /// <summary>The x of the three table columns, right of the portrait.</summary>
     private static readonly float[] Columns = { 80f, 360f, 600f };
@@ -109,7 +107,7 @@ public sealed class BossCard : MonoBehaviour
     {
         // The back action runs after the fade, with Current cleared and control returned, so it
         // may open the tier menu again.
-        yield return Fade(1f, 0f);
+        yield return PantheonMenu.Fade(group, 1f, 0f);
         Current = null;
         HeroController.instance?.RegainControl();
         try
@@ -123,34 +121,11 @@ public sealed class BossCard : MonoBehaviour
         Destroy(gameObject);
     }
 
-    private IEnumerator Fade(float from, float to)
-    {
-        for (float t = 0f; t < FadeSeconds; t += Time.unscaledDeltaTime)
-        {
-            group.alpha = Mathf.Lerp(from, to, Mathf.SmoothStep(0f, 1f, t / FadeSeconds));
-            yield return null;
-        }
-        group.alpha = to;
-    }
-
     // ----- Construction ---------------------------------------------------
 
     private void BuildUi(string title)
     {
-        Canvas canvas = gameObject.AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.sortingOrder = 30000; // au-dessus de tout le jeu, comme le menu
-        canvas.additionalShaderChannels |=
-            AdditionalCanvasShaderChannels.TexCoord1
-            | AdditionalCanvasShaderChannels.Normal
-            | AdditionalCanvasShaderChannels.Tangent;
-        CanvasScaler scaler = gameObject.AddComponent<CanvasScaler>();
-        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1920, 1080);
-        scaler.matchWidthOrHeight = 1f;
-
-        group = gameObject.AddComponent<CanvasGroup>();
-        group.alpha = 0f;
+        group = PantheonMenu.Overlay(gameObject);
 
         TMP_FontAsset? font = PantheonMenu.GameFont(title + string.Concat(Rows.SelectMany(r => r)));
 
@@ -189,6 +164,6 @@ public sealed class BossCard : MonoBehaviour
             }
         }
 
-        StartCoroutine(Fade(0f, 1f));
+        StartCoroutine(PantheonMenu.Fade(group, 0f, 1f));
     }
 }

@@ -157,7 +157,7 @@ public sealed class PantheonMenu : MonoBehaviour
         // The callback runs only after the fade, with Current cleared and control returned, so it
         // may open another menu; an exception it throws is logged and the object is still
         // destroyed.
-        yield return Fade(1f, 0f);
+        yield return Fade(group, 1f, 0f);
         Current = null;
         HeroController.instance?.RegainControl();
         try
@@ -171,7 +171,7 @@ public sealed class PantheonMenu : MonoBehaviour
         Destroy(gameObject);
     }
 
-    private IEnumerator Fade(float from, float to)
+    internal static IEnumerator Fade(CanvasGroup group, float from, float to)
     {
         // Runs on unscaled time; the loop stops before t reaches FadeSeconds, so the assignment
         // after it lands exactly on the target.
@@ -191,7 +191,11 @@ public sealed class PantheonMenu : MonoBehaviour
 
     // ----- Construction ---------------------------------------------------
 
-    private void BuildUi(string title)
+    /// <summary>
+    /// Makes the object a full-screen overlay above the game, scaled from 1920x1080 on height,
+    /// and returns its group, fully transparent until faded in.
+    /// </summary>
+    internal static CanvasGroup Overlay(GameObject gameObject)
     {
         Canvas canvas = gameObject.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
@@ -205,8 +209,14 @@ public sealed class PantheonMenu : MonoBehaviour
         scaler.referenceResolution = new Vector2(1920, 1080);
         scaler.matchWidthOrHeight = 1f;
 
-        group = gameObject.AddComponent<CanvasGroup>();
+        var group = gameObject.AddComponent<CanvasGroup>();
         group.alpha = 0f;
+        return group;
+    }
+
+    private void BuildUi(string title)
+    {
+        group = Overlay(gameObject);
 
         // One font is chosen for the title, labels and notes together, so every row is drawn with
         // it; null leaves the TextMeshPro default.
@@ -259,7 +269,7 @@ public sealed class PantheonMenu : MonoBehaviour
 
         // Row colours are set before the fade-in starts.
         Refresh();
-        StartCoroutine(Fade(0f, 1f));
+        StartCoroutine(Fade(group, 0f, 1f));
     }
 
     private void Refresh()
