@@ -192,7 +192,8 @@ public class RuleTests
         try
         {
             World.Arena("Tut_03", "right1", "Moss Mother", 180);
-            World.LoadSave(13);
+            var pd = World.LoadSave(13, p => { p.nonLethalRespawnScene = "Belltown"; p.nonLethalRespawnMarker = "Bench Marker"; });
+            var respawn = (pd.respawnScene, pd.respawnMarkerName, pd.nonLethalRespawnScene, pd.nonLethalRespawnMarker);
             World.EnterHall();
             SilkenPantheonPlugin.Instance.Settings.GodMode.Value = GodMode.Invincible;
             try { World.WinFight(moss, Tier.Radiant); }
@@ -203,6 +204,10 @@ public class RuleTests
             HeroController.instance.TakeDamage(null, CollisionSide.left, 99, HazardType.NON_HAZARD);
             World.Until(() => outcomes.Count == 2, "death handled");
             Assert.Equal("SilkenPantheon_Hall", World.Gm.sceneName);
+            World.Frames(2);
+            World.LeaveHall();
+            Assert.Equal(respawn, (pd.respawnScene, pd.respawnMarkerName, pd.nonLethalRespawnScene, pd.nonLethalRespawnMarker));
+            World.EnterHall();
 
             World.StartFight(moss, Tier.Radiant);
             World.Gm.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Bone_05", EntryGateName = "left1" });

@@ -78,9 +78,10 @@ public static class HallSession
     internal static void OnHallBuilt()
     {
         // InHall is set here as well as by the scene event, so saves are refused as soon as the
-        // Hall exists. The snapshot is taken before the copy is made.
+        // Hall exists. The snapshot is taken before the copy is made, and not retaken when the
+        // Hall is rebuilt on the way back from a fight, whose respawn is the fight's own.
         InHall = true;
-        HallBench.Snapshot();
+        if (!PantheonFight.Active) HallBench.Snapshot();
         Backup();
     }
 
