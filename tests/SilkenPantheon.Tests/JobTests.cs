@@ -54,7 +54,7 @@ public class JobTests
         Assert.NotNull(SilkenPantheonPlugin.Instance);
         foreach (string key in new[] { "DebloquerToutesLesStatues", "ModeDieu", "ChronoEnCombat", "JournalDetaille" })
             Assert.Contains(key + " = ", ConfigText);
-        var start = World.Log.TakeWhile(l => !l.Contains("Panthéon de Soie chargé : 6 boss.")).ToList();
+        var start = World.Log.TakeWhile(l => !l.Contains("Panthéon de Soie chargé : 7 boss.")).ToList();
         Assert.True(start.Count < World.Log.Count, "no ready line");
         Assert.DoesNotContain(start, l => l.StartsWith("Error"));
         Assert.Equal(Texts.Get("MOD_NAME"), OpenSettings().Title);
@@ -215,7 +215,7 @@ public class JobTests
     [Fact]
     public void M09_FloorEmblemsTakeTheTierEveryBossOfTheFloorReached()
     {
-        WriteProgress(21, "{\"marks\":{\"moss_mother\":2,\"phantom\":3}}");
+        WriteProgress(21, "{\"marks\":{\"moss_mother\":3,\"bell_beast\":2,\"phantom\":3}}");
         World.LoadSave(21);
         World.EnterHall();
         SpriteRenderer Emblem(int act) => Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Single(r => r.name == $"Emblème {act}");

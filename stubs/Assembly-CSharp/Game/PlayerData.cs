@@ -14,7 +14,7 @@ public class PlayerData
     public int silk, silkMax = 9, silkRegenMax, silkSpoolParts, nailUpgrades, ToolPouchUpgrades, ToolKitUpgrades;
     public bool isInvincible, atBench;
     public bool hasDash, hasBrolly, hasWalljump, hasDoubleJump, hasHarpoonDash, hasSuperJump, hasChargeSlash, hasNeedolin;
-    public bool defeatedMossMother, defeatedPhantom, defeatedConchflies, defeatedLace2,
+    public bool defeatedMossMother, defeatedBellBeast, defeatedPhantom, defeatedConchflies, defeatedLace2,
         defeatedTormentedTrobbio, defeatedLostLace;
     public bool UnlockedExtraBlueSlot, UnlockedExtraYellowSlot, SeenToolGetPrompt, SeenToolWeaponGetPrompt;
     public string respawnScene = "", respawnMarkerName = "", tempRespawnScene = "", tempRespawnMarker = "";
