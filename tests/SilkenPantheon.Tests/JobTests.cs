@@ -175,6 +175,13 @@ public class JobTests
         Assert.Equal(Tier.Attuned, Progress.Best("moss_mother"));
         Assert.InRange(PantheonFight.LastFightTime.Value, 2f, 2.1f);
         Assert.Equal(PantheonFight.LastFightTime, Progress.BestTime("moss_mother", Tier.Attuned));
+
+        // Quitting to the title menu mid-fight puts back the flags the fight cleared.
+        World.StartFight(boss, Tier.Ascended);
+        Assert.False(pd.defeatedMossMother);
+        World.ToTitle();
+        Assert.False(PantheonFight.Active);
+        Assert.True(pd.defeatedMossMother);
     }
 
     [Fact]

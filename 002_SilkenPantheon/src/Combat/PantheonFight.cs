@@ -1224,8 +1224,9 @@ public static class PantheonFight
     }
 
     /// <summary>
-    /// Returning to the title menu drops the fight state. Entering the hall runs AfterReturn once;
-    /// returning guards against a second run, and Defeat is assumed when no outcome was set.
+    /// Returning to the title menu restores the snapshot and drops the fight state. Entering the
+    /// hall runs AfterReturn once; returning guards against a second run, and Defeat is assumed
+    /// when no outcome was set.
     /// </summary>
     private static void OnActiveSceneChanged(Scene previous, Scene next)
     {
@@ -1233,6 +1234,11 @@ public static class PantheonFight
         if (next.name == "Menu_Title" || next.name == "Quit_To_Menu")
         {
             Log.Info("Combat interrompu par un retour au menu.");
+            try
+            {
+                LastRestoredFields = snapshot?.Restore() ?? 0;
+            }
+            catch (Exception e) { Log.Error($"Restauration de l'instantané : {e}"); }
             Reset();
             return;
         }

@@ -290,6 +290,8 @@ internal sealed class HallStatue : MonoBehaviour
         marks.Clear();
         // Clearing nameText stops Update's fade on a statue that is no longer unlocked.
         nameText = null;
+        // A locked statue gets no honour, so the flag is cleared with the visuals.
+        Honored = false;
 
         visual = new GameObject("Statue").transform;
         visual.SetParent(transform, false);

@@ -212,6 +212,8 @@ namespace SilkenPantheon.Hall
                     px[i] = new Color32(0, 0, 0, 0);
                     continue;
                 }
+                // The colour below is recovered with the measured coverage, before any reshaping.
+                float coverage = alpha;
                 if (stone)
                 {
                     // Faint coverage is pushed down; from 0.45 on a pixel counts as solid.
@@ -226,11 +228,11 @@ namespace SilkenPantheon.Hall
                     minY = Mathf.Min(minY, by);
                     maxY = Mathf.Max(maxY, by);
                 }
-                // On the black ground a pixel holds alpha * colour, so the straight-alpha
-                // colour is that value over alpha.
-                float red = Mathf.Clamp01(d.r / 255f / alpha);
-                float green = Mathf.Clamp01(d.g / 255f / alpha);
-                float blue = Mathf.Clamp01(d.b / 255f / alpha);
+                // On the black ground a pixel holds coverage * colour, so the straight-alpha
+                // colour is that value over coverage.
+                float red = Mathf.Clamp01(d.r / 255f / coverage);
+                float green = Mathf.Clamp01(d.g / 255f / coverage);
+                float blue = Mathf.Clamp01(d.b / 255f / coverage);
                 // A colour card keeps the recovered colour and alpha; only stone pixels are
                 // reshaded.
                 if (!stone)

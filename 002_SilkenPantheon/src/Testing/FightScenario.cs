@@ -6,8 +6,8 @@
  * the arena through a door, and quitting to the menu mid-fight. Each phase takes a GameSnapshot
  * JSON first and compares it afterwards through Diff and Walk, which skip the Clock paths. The
  * expected marks build on each other (Attuned, then Ascended, which the defeat and the exit leave
- * in place), so reordering the phases breaks the mark checks. The static fields hallZone,
- * damageWatch and ScriptedEnd carry state from one phase to the next.
+ * in place), so reordering the phases breaks the mark checks. The static fields hallZone and
+ * damageWatch carry state from one phase to the next.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -716,7 +716,7 @@ internal static class FightScenario
         float wake = -1, progressed = waited;
         var scatter = new List<string>();
         var arena = bossGo != null ? PantheonFight.Arena(bossGo.transform) : null;
-        var sprang = false;
+        bool sprang = false, forced = false;
         // Runs until the fight ends, an outcome is known, or waited reaches 75 s, at 0.5 s per
         // loop.
         while (PantheonFight.Active && PantheonFight.LastOutcome == null && waited < 75f)
@@ -800,15 +800,14 @@ internal static class FightScenario
             // Fin scénarisée : le boss à 0 PV ne suffit pas, le drapeau de victoire est posé comme le jeu le ferait.
             if (ScriptedEnd.TryGetValue(boss.id, out var ending) && wake >= 0 && bossGo != null
                 && bossGo.GetComponentInChildren<HealthManager>(true)?.hp <= 0 && waited - wake > 8f
-                && PantheonFight.LastOutcome == null)
+                && PantheonFight.LastOutcome == null && !forced)
             {
                 // Only after 8 s since the wake, with the boss's HealthManager at 0 or less and no
                 // outcome yet.
                 t.Step($"{label} : boss à 0 PV, fin scénarisée ({ending}) : drapeau posé comme le jeu");
                 PlayerData.instance.SetBool(boss.flag, true);
-                // The entry is removed from the static dictionary, so this ending is forced at
-                // most once per boss for the whole session.
-                ScriptedEnd.Remove(boss.id);
+                // Forced at most once per kill; each fight clears the flag again in Start.
+                forced = true;
             }
             yield return new WaitForSecondsRealtime(0.5f);
             waited += 0.5f;

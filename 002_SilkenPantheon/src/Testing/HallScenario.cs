@@ -302,7 +302,7 @@ internal static class HallScenario
         yield return new WaitForSecondsRealtime(1.2f);
         if (Mathf.Abs(hero.transform.position.y - HallLayout.FloorY(act)) > 3f)
             t.Fail($"étage {act} : Hornet n'est pas sur le sol du couloir");
-        t.Step($"ascenseur : étage {act} atteint, Hornet dans le couloir");
+        else t.Step($"ascenseur : étage {act} atteint, Hornet dans le couloir");
         if (capture) yield return t.Capture($"{shot + 1:00}-etage-{act}");
     }
 

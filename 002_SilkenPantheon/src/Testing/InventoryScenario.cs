@@ -314,10 +314,11 @@ namespace SilkenPantheon.Testing
         static void Render(string file, float w, float h)
         {
             const int px = 24;
-            // The scale is 24 pixels per world unit, capped at 8192: a scene 100 units wide gives
-            // 2400 pixels, one 400 units wide would give 9600 and is cut down to 8192.
-            var rw = Mathf.Min(8192, Mathf.RoundToInt(w * px));
-            var rh = Mathf.Min(8192, Mathf.RoundToInt(h * px));
+            // The scale is 24 pixels per world unit, lowered for both sides so that neither passes
+            // 8192: a scene 100 units wide gives 2400 pixels, one 400 units wide 8192 (20.48 each).
+            var scale = Mathf.Min(px, 8192f / w, 8192f / h);
+            var rw = Mathf.Min(8192, Mathf.RoundToInt(w * scale));
+            var rh = Mathf.Min(8192, Mathf.RoundToInt(h * scale));
             var camGo = new GameObject("Map Camera");
             var cam = camGo.AddComponent<Camera>();
             cam.orthographic = true;

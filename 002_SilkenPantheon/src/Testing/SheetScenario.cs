@@ -98,9 +98,10 @@ namespace SilkenPantheon.Testing
                 Object.Destroy(img);
                 Object.Destroy(camGo);
                 Object.Destroy(holderGo);
-                // The render texture is released rather than destroyed, while the image, camera
-                // and holder are destroyed for each sheet.
+                // The render texture is released and destroyed with the image, camera and holder
+                // of each sheet.
                 tex.Release();
+                Object.Destroy(tex);
                 yield return null;
             }
         }

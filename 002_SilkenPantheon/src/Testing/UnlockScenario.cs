@@ -45,6 +45,7 @@ internal static class UnlockScenario
         if (t.Failed) yield break;
 
         yield return t.GoToScene("Belltown", "right2", 60f);
+        if (t.Failed) yield break;
         // Realtime waits keep counting when the game's time scale is zero, so a paused game does
         // not stall the test.
         yield return new WaitForSecondsRealtime(2f);
@@ -74,7 +75,7 @@ internal static class UnlockScenario
         // before any check runs.
         string backup;
         try { backup = GameUnlocker.Run(); }
-        catch (Exception ex) { t.Fail($"déblocage : {ex.Message}"); yield break; }
+        catch (Exception ex) { t.Fail($"déblocage : {ex.Message}"); t.WatchGameErrors(false); yield break; }
 
         yield return new WaitForSecondsRealtime(1.5f);
         yield return t.Capture("apres", null);
@@ -140,8 +141,12 @@ internal static class UnlockScenario
             t.Step("aucun autre champ de la partie touché (quêtes, cartes, acte, scènes)");
 
         // Second clic : une nouvelle copie, la première reste.
-        if (GameUnlocker.Run() == backup)
-            t.Fail("la seconde copie a écrasé la première");
+        try
+        {
+            if (GameUnlocker.Run() == backup)
+                t.Fail("la seconde copie a écrasé la première");
+        }
+        catch (Exception ex) { t.Fail($"second déblocage : {ex.Message}"); }
 
         // The second unlock run just above compares only paths: a new path passes, and the first
         // backup file is not read again.
