@@ -314,8 +314,9 @@ namespace SilkenPantheon.Testing
         static void Render(string file, float w, float h)
         {
             const int px = 24;
-            // The scale is 24 pixels per world unit, lowered for both sides so that neither passes
-            // 8192: a scene 100 units wide gives 2400 pixels, one 400 units wide 8192 (20.48 each).
+            // The scale is 24 pixels per world unit, lowered alike for both sides so that neither
+            // passes 8192: a scene 100 units wide gives 2400 pixels, one 400 units wide gives 8192
+            // at 20.48 pixels per unit, and its height takes that scale too.
             var scale = Mathf.Min(px, 8192f / w, 8192f / h);
             var rw = Mathf.Min(8192, Mathf.RoundToInt(w * scale));
             var rh = Mathf.Min(8192, Mathf.RoundToInt(h * scale));
