@@ -117,7 +117,7 @@ namespace SilkenPantheon.Launcher {
             }
             string account = folders[folderIndex];
             this.account.Text = string.Format("{0} {1}  ·  {2}/{3}",
-                Texts.Get("account"), System.IO.Path.GetFileName(account), folderIndex + 1, folders.Count);
+                Texts.Get("account"), Path.GetFileName(account), folderIndex + 1, folders.Count);
             List<Installer.SaveSlot> slots = Installer.Slots(account);
             // A missing or vanished source falls back to the first slot holding a save, or to 0
             // when none does. Indexing by from - 1 relies on Slots listing slot 1 first.

@@ -533,7 +533,7 @@ namespace SilkenPantheon.Launcher
                 // last segment reuses the game's process name.
                 string user = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 return Path.Combine(user, "AppData", "LocalLow", "Team Cherry",
-                    Installer.GameProcess);
+                    GameProcess);
             }
         }
 
