@@ -360,18 +360,18 @@ public static class PantheonFight
         Vector3 bossPos = bossGo.transform.position;
         float away = gatePos.x >= bossPos.x ? 1f : -1f;
         Vector2 sightTarget = bossPos;
-        float scanX, floorY, deepen;
+        float scanX, floorY, probeDepth;
         float clear = float.MaxValue;
-        var bi = bossGo.GetComponentInParent<BattleScene>(true);
-        BoxCollider2D lockBox = bi != null ? bi.GetComponent<BoxCollider2D>() : null;
-        if (lockBox != null)
+        var battle = bossGo.GetComponentInParent<BattleScene>(true);
+        BoxCollider2D battleBox = battle != null ? battle.GetComponent<BoxCollider2D>() : null;
+        if (battleBox != null)
         {
-            Vector3 c = lockBox.transform.TransformPoint(lockBox.offset);
-            Vector2 half = Vector2.Scale(lockBox.size, new Vector2(
-                Mathf.Abs(lockBox.transform.lossyScale.x), Mathf.Abs(lockBox.transform.lossyScale.y))) / 2f;
+            Vector3 c = battleBox.transform.TransformPoint(battleBox.offset);
+            Vector2 half = Vector2.Scale(battleBox.size, new Vector2(
+                Mathf.Abs(battleBox.transform.lossyScale.x), Mathf.Abs(battleBox.transform.lossyScale.y))) / 2f;
             scanX = c.x + away * Mathf.Max(0f, half.x - 2.5f);
             floorY = c.y;
-            deepen = half.y * 2f + 4f;
+            probeDepth = half.y * 2f + 4f;
             sightTarget = c;
             // How far the box's inner edge, 1 unit in from its side, lies from the boss on the
             // entry side; this caps the first offset.
@@ -381,7 +381,7 @@ public static class PantheonFight
         {
             scanX = bossPos.x + away * 6f;
             floorY = bossPos.y + 1f;
-            deepen = 80f;
+            probeDepth = 80f;
         }
         float start = Mathf.Min(Mathf.Max(9f, away * (scanX - bossPos.x)), Mathf.Max(6f, clear));
         float[] offsets = [start, start + 1.5f, start - 1.5f, start + 3f, 9f, 10.5f, 12f, 7.5f, 13.5f,
@@ -423,7 +423,7 @@ public static class PantheonFight
                     {
                         float x = bossPos.x + side * d;
                         if (d < 4f) continue;
-                        if (Tally(GroundAt(x, floorY + dy, Mathf.Max(deepen, 30f) + dy,
+                        if (Tally(GroundAt(x, floorY + dy, Mathf.Max(probeDepth, 30f) + dy,
                                 f => !sight || Physics2D.Linecast(f + new Vector2(0f, 1.5f), sightTarget, 256).collider == null))
                             is { } feet) return feet;
                     }
@@ -462,7 +462,7 @@ public static class PantheonFight
             ? cam.orthographicSize
             : Mathf.Abs(cam.transform.position.z) * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
         float halfW = halfH * cam.aspect;
-        float cx1 = 0f, cy1 = 0f, cx2 = 0f, cy2 = 0f, totalX = 0f, totalY = 0f;
+        float xMin = 0f, yMin = 0f, xMax = 0f, yMax = 0f, width = 0f, height = 0f;
         foreach (CameraLockArea lockArea in cameraLocks)
         {
             if (lockArea == null) continue;
@@ -472,11 +472,11 @@ public static class PantheonFight
             Vector2 extent = Vector2.Scale(box.size, new Vector2(
                 Mathf.Abs(box.transform.lossyScale.x), Mathf.Abs(box.transform.lossyScale.y))) / 2f;
             if (Mathf.Abs(point.x - center.x) > extent.x || Mathf.Abs(point.y - center.y) > extent.y) continue;
-            lockArea.GetWorldBounds(ref cx1, ref cy1, ref cx2, ref cy2, ref totalX, ref totalY);
-            if ((cx1 >= 0f && point.x < cx1 - halfW + 1f) || (cx2 >= 0f && cx2 >= cx1
-                    && point.x > cx2 + halfW - 1f)
-                || (cy1 >= 0f && point.y < cy1 - halfH + 1f) || (cy2 >= 0f && cy2 >= cy1
-                    && point.y > cy2 + halfH - 1f))
+            lockArea.GetWorldBounds(ref xMin, ref yMin, ref xMax, ref yMax, ref width, ref height);
+            if ((xMin >= 0f && point.x < xMin - halfW + 1f) || (xMax >= 0f && xMax >= xMin
+                    && point.x > xMax + halfW - 1f)
+                || (yMin >= 0f && point.y < yMin - halfH + 1f) || (yMax >= 0f && yMax >= yMin
+                    && point.y > yMax + halfH - 1f))
                 return false;
         }
         return true;
@@ -608,10 +608,10 @@ public static class PantheonFight
             bool harms = (hurt is { enabled: true }
                           || here.name.IndexOf("Lava", StringComparison.OrdinalIgnoreCase) >= 0
                           || here.name.IndexOf("Acid", StringComparison.OrdinalIgnoreCase) >= 0);
-            bool solid = !here.isTrigger && here.GetComponentInParent<HealthManager>() != null;
+            bool enemyBody = !here.isTrigger && here.GetComponentInParent<HealthManager>() != null;
             bool liquid = here.GetComponents<Component>().Any(c => c != null
                 && c.GetType().Name.IndexOf("Water", StringComparison.OrdinalIgnoreCase) >= 0);
-            if (harms || solid || liquid)
+            if (harms || enemyBody || liquid)
             {
                 rejected = $"danger en {point} ({here.name})";
                 return null;
@@ -760,8 +760,8 @@ public static class PantheonFight
     private static bool FatalBlow(List<HealthManager> peers)
     {
         if (peers.Count == 0) return false;
-        foreach (var hp in peers)
-            if (hp != null && !hp.isDead && hp.hp > 0) return false;
+        foreach (var peer in peers)
+            if (peer != null && !peer.isDead && peer.hp > 0) return false;
         return true;
     }
 
@@ -816,8 +816,8 @@ public static class PantheonFight
     private static bool AllDead(List<HealthManager> peers)
     {
         if (peers.Count == 0) return false;
-        foreach (var hp in peers)
-            if (hp != null && !hp.isDead && (hp.hp > 0 || hp.gameObject.activeInHierarchy)) return false;
+        foreach (var peer in peers)
+            if (peer != null && !peer.isDead && (peer.hp > 0 || peer.gameObject.activeInHierarchy)) return false;
         return true;
     }
 
@@ -979,23 +979,23 @@ public static class PantheonFight
                 foreach (var fsm in Arena(bossGo.transform).root.GetComponentsInChildren<PlayMakerFSM>(false))
                 {
                     var state = fsm.FsmName == boss.wakeFsm ? fsm.Fsm?.GetState(fsm.ActiveStateName) : null;
-                    string headed = state is null ? null
+                    string jump = state is null ? null
                         : step.FirstOrDefault(e => e.StartsWith(state.Name + "@", StringComparison.Ordinal));
-                    if (headed is not null)
+                    if (jump is not null)
                     {
-                        string target = headed.Substring(state.Name.Length + 1);
+                        string target = jump.Substring(state.Name.Length + 1);
                         Log.Info($"Combat {boss.id} : {fsm.gameObject.name} passe de {state.Name} à {target} (sans dialogue).");
                         fsm.SetState(target);
                         fired++;
                     }
                     else
                     {
-                        string across = state is null ? null
+                        string wakeEvent = state is null ? null
                             : step.FirstOrDefault(e => state.Transitions.Any(tr => tr.EventName == e));
-                        if (across is not null)
+                        if (wakeEvent is not null)
                         {
-                            Log.Info($"Combat {boss.id} : réveil de {fsm.gameObject.name} ({state.Name} → {across}).");
-                            fsm.SendEvent(across);
+                            Log.Info($"Combat {boss.id} : réveil de {fsm.gameObject.name} ({state.Name} → {wakeEvent}).");
+                            fsm.SendEvent(wakeEvent);
                             fired++;
                         }
                     }
@@ -1196,9 +1196,8 @@ public static class PantheonFight
     /// </summary>
     private static void ReturnToHall(bool respawn)
     {
-        var gm = GameManager.instance;
         if (respawn) return;
-        gm.BeginSceneTransition(new GameManager.SceneLoadInfo
+        GameManager.instance.BeginSceneTransition(new GameManager.SceneLoadInfo
         {
             SceneName = "SilkenPantheon_Hall",
             EntryGateName = ReturnGate,

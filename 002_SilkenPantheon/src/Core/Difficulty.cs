@@ -35,8 +35,8 @@ namespace SilkenPantheon.Core
         {
             // Example: act 1 gives 21/5 = 4.2, or 5.25 ascended, so a base of 100 hp becomes 420
             // or 525. Act 4 gives 1.0, or 1.25 ascended.
-            float levels = (float)MaxNeedle / ExpectedNeedle(boss);
-            return tier >= Tier.Ascended ? levels * (1f + AscendedBonus) : levels;
+            float ratio = (float)MaxNeedle / ExpectedNeedle(boss);
+            return tier >= Tier.Ascended ? ratio * (1f + AscendedBonus) : ratio;
         }
 
         /// <summary>

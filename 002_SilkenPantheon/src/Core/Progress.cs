@@ -108,7 +108,7 @@ namespace SilkenPantheon.Core
         public static float? BestTime(string bossId, Tier tier)
         {
             EnsureLoaded();
-            return Times.TryGetValue(TimeKey(bossId, tier), out float seconds) ? seconds : (float?)null;
+            return Times.TryGetValue(TimeKey(bossId, tier), out float seconds) ? seconds : null;
         }
 
         /// True when this beats the best time for that boss at that tier.
