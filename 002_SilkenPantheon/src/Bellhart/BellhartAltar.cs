@@ -26,7 +26,7 @@ namespace SilkenPantheon.Bellhart
         /// <summary>
         /// Restricts the ground raycast to layer 8 only.
         /// </summary>
-        private const int TerrainMask = 1 << 8;
+        private const int TerrainMask = 1 << HallBuilder.TerrainLayer;
 
         /// <summary>
         /// The world point under which ground is searched.

@@ -64,29 +64,29 @@ internal sealed class AutoTest : MonoBehaviour
         if (plugin != null)
         {
             plugin.Config.SaveOnConfigSet = false;   // pas d'écriture sur le disque
-            var tuning = plugin.Settings;
+            var settings = plugin.Settings;
             // God mode off, statues locked and the timer hidden are the baseline that the
             // scenarios expect, whatever the player had chosen.
-            tuning.GodMode.Value = Core.GodMode.Off;
-            tuning.UnlockAllStatues.Value = false;
-            tuning.ShowFightTimer.Value = false;
+            settings.GodMode.Value = Core.GodMode.Off;
+            settings.UnlockAllStatues.Value = false;
+            settings.ShowFightTimer.Value = false;
             Core.Log.Info("Réglages du joueur isolés pour le test (valeurs par défaut, fichier non modifié).");
         }
 
-        var go = host.AddComponent<AutoTest>();
-        go.scenario = scenario;
+        var test = host.AddComponent<AutoTest>();
+        test.scenario = scenario;
         // Output goes to --sp-out= when given, otherwise to a folder under the persistent data
         // path; it is created here so captures and result.json can be written without further
         // checks.
-        go.outDir = ReadArg(args, "--sp-out=")
+        test.outDir = ReadArg(args, "--sp-out=")
                     ?? Path.Combine(Application.persistentDataPath, "silkenpantheon-tests");
         // Left null when the switch is absent; sheet splits it on commas and object-plan receives
         // an empty string in place of null, while the other scenarios get it as is.
-        go.only = ReadArg(args, "--sp-only=");
-        go.sceneArg = ReadArg(args, "--sp-scene=") ?? "";
-        go.gateArg = ReadArg(args, "--sp-gate=") ?? "";
-        Directory.CreateDirectory(go.outDir);
-        Core.Log.Info($"Test automatique « {go.scenario} » → {go.outDir}");
+        test.only = ReadArg(args, "--sp-only=");
+        test.sceneArg = ReadArg(args, "--sp-scene=") ?? "";
+        test.gateArg = ReadArg(args, "--sp-gate=") ?? "";
+        Directory.CreateDirectory(test.outDir);
+        Core.Log.Info($"Test automatique « {test.scenario} » → {test.outDir}");
     }
 
     /// <summary>

@@ -19,10 +19,10 @@ internal static class EmblemScenario
         if (t.Failed) yield break;
 
         // On repart d'un document de progression vierge.
-        string timerFile = Core.Progress.FileFor(Core.Progress.Slot);
+        string progressFile = Core.Progress.FileFor(Core.Progress.Slot);
         // Deleting the file and reloading starts from no marks, so only the marks recorded below
         // decide the emblem tiers.
-        if (System.IO.File.Exists(timerFile)) System.IO.File.Delete(timerFile);
+        if (System.IO.File.Exists(progressFile)) System.IO.File.Delete(progressFile);
         Core.Progress.Reload();
 
         // Tous les boss de l'Acte I en Ascended, le premier en Radiant : l'emblème est argent.
@@ -82,13 +82,13 @@ internal static class EmblemScenario
     private static void Check(AutoTest t, int act, Color? expected)
     {
         GameObject? emblem = GameObject.Find($"Emblème {act}");
-        var sprite = emblem != null ? emblem.GetComponent<SpriteRenderer>() : null;
-        if (sprite == null)
+        var renderer = emblem != null ? emblem.GetComponent<SpriteRenderer>() : null;
+        if (renderer == null)
         { t.Fail($"emblème de l'étage {act} absent"); return; }
         // Sans couleur attendue, l'emblème doit rester éteint.
         bool lit = expected.HasValue;
-        bool ok = lit ? Close(sprite.color, expected!.Value) : sprite.color.r < 0.4f;
-        string detail = $"emblème de l'étage {act} : couleur {sprite.color}, {(lit ? "attendu argent" : "attendu éteint")}";
+        bool ok = lit ? Close(renderer.color, expected.Value) : renderer.color.r < 0.4f;
+        string detail = $"emblème de l'étage {act} : couleur {renderer.color}, {(lit ? "attendu argent" : "attendu éteint")}";
         if (ok) t.Step(detail);
         else t.Fail(detail);
     }

@@ -234,29 +234,28 @@ public sealed class PantheonMenu : MonoBehaviour
         plate.rectTransform.sizeDelta = new Vector2(3840f, plateHeight);
 
         // Deux filets très discrets, comme les plaques du jeu original.
-        var line = Image("Filet haut", plate.transform, new Color(0.85f, 0.85f, 0.95f, 0.35f));
-        line.rectTransform.sizeDelta = new Vector2(1200f, 1.5f);
-        line.rectTransform.anchoredPosition = new Vector2(0f, plateHeight / 2f - 18f);
-        var line2 = Image("Filet bas", plate.transform, new Color(0.85f, 0.85f, 0.95f, 0.35f));
-        line2.rectTransform.sizeDelta = new Vector2(1200f, 1.5f);
-        line2.rectTransform.anchoredPosition = new Vector2(0f, -plateHeight / 2f + 18f);
+        var topRule = Image("Filet haut", plate.transform, new Color(0.85f, 0.85f, 0.95f, 0.35f));
+        topRule.rectTransform.sizeDelta = new Vector2(1200f, 1.5f);
+        topRule.rectTransform.anchoredPosition = new Vector2(0f, plateHeight / 2f - 18f);
+        var bottomRule = Image("Filet bas", plate.transform, new Color(0.85f, 0.85f, 0.95f, 0.35f));
+        bottomRule.rectTransform.sizeDelta = new Vector2(1200f, 1.5f);
+        bottomRule.rectTransform.anchoredPosition = new Vector2(0f, -plateHeight / 2f + 18f);
 
         var titleText = Text("Titre", plate.transform, title, font, 44f, new Color(0.96f, 0.96f, 1f, 1f));
         titleText.rectTransform.anchoredPosition = new Vector2(0f, plateHeight / 2f - 62f);
         titleText.characterSpacing = 6f;
 
         // Curseur discret dans son propre calque : il glisse derrière les lignes.
-        var cursorImage = Image("Curseur", plate.transform, new Color(1f, 1f, 1f, 0.07f));
-        cursor = cursorImage.rectTransform;
+        cursor = Image("Curseur", plate.transform, new Color(1f, 1f, 1f, 0.07f)).rectTransform;
         cursor.sizeDelta = new Vector2(1100f, 56f);
         // Starts on the selected row, so the cursor does not slide in on opening.
         cursorY = RowY(index);
 
         for (int i = 0; i < options.Count; i++)
         {
-            TextMeshProUGUI line0 = Text("Ligne " + i, plate.transform, options[i].Label, font, 34f, Color.white);
-            line0.rectTransform.anchoredPosition = new Vector2(0f, RowY(i));
-            rows.Add(line0);
+            TextMeshProUGUI label = Text("Ligne " + i, plate.transform, options[i].Label, font, 34f, Color.white);
+            label.rectTransform.anchoredPosition = new Vector2(0f, RowY(i));
+            rows.Add(label);
 
             TextMeshProUGUI note = Text("Note " + i, plate.transform, options[i].Note ?? "", font, 22f,
                 new Color(0.8f, 0.82f, 0.9f, 0.7f));

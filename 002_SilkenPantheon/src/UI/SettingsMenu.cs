@@ -20,27 +20,27 @@ internal static class SettingsMenu
 {
     internal static Silksong.ModMenu.Screens.AbstractMenuScreen Build(PantheonConfig config)
     {
-        var bosses = new Silksong.ModMenu.Screens.SimpleMenuScreen(Texts.Get("MOD_NAME"));
+        var screen = new Silksong.ModMenu.Screens.SimpleMenuScreen(Texts.Get("MOD_NAME"));
 
         // Affichage : le chronomètre du combat.
-        bosses.Add(new TextLabel(Texts.Get("MENU_SECTION_DISPLAY")));
-        bosses.Add(BuildBoolChoice(config.ShowFightTimer, "MENU_TIMER"));
+        screen.Add(new TextLabel(Texts.Get("MENU_SECTION_DISPLAY")));
+        screen.Add(BuildBoolChoice(config.ShowFightTimer, "MENU_TIMER"));
 
-        bosses.Add(new TextLabel(Texts.Get("MENU_SECTION_TEST")));
+        screen.Add(new TextLabel(Texts.Get("MENU_SECTION_TEST")));
 
         // Dévoile les statues sans avoir à abattre les boss.
-        bosses.Add(BuildBoolChoice(config.UnlockAllStatues, "MENU_UNLOCK_STATUES"));
+        screen.Add(BuildBoolChoice(config.UnlockAllStatues, "MENU_UNLOCK_STATUES"));
 
         // Mode dieu : immortel ou invincible.
-        bosses.Add(BuildGodModeChoice(config));
+        screen.Add(BuildGodModeChoice(config));
 
         // Débloque tout dans le profil du jeu, après confirmation.
-        bosses.Add(BuildUnlockGameButton());
+        screen.Add(BuildUnlockGameButton());
 
         // Journal détaillé, pour rapporter un bug.
-        bosses.Add(BuildBoolChoice(config.VerboseLogging, "MENU_VERBOSE"));
+        screen.Add(BuildBoolChoice(config.VerboseLogging, "MENU_VERBOSE"));
 
-        return bosses;
+        return screen;
     }
 
     private static ChoiceElement<bool> BuildBoolChoice(ConfigEntry<bool> entry, string key)
