@@ -52,7 +52,7 @@ internal static class HallBuilder
         HallElevator.Build(Root.transform);
         HallDecor.Build(Root.transform);
         foreach (int act in HallLayout.Acts)
-            HallBench.Place(Root.transform, 36.5f, HallLayout.FloorY(act), $"Banc Acte {act}");
+            HallBench.Place(Root.transform, HallLayout.BenchX, HallLayout.FloorY(act), $"Banc Acte {act}");
         // This must follow decor building because it searches Root for the boss statue;
         // HallSession is told last, once the whole hall exists.
         BuildFightReturn();
@@ -132,11 +132,11 @@ internal static class HallBuilder
         for (int i = manager.transform.childCount - 1; i >= 0; i--)
             UnityEngine.Object.DestroyImmediate(manager.transform.GetChild(i).gameObject);
 
-        var manager_ = manager.GetComponent<CustomSceneManager>();
-        manager_.manualMapTrigger = true;
+        var sceneManager = manager.GetComponent<CustomSceneManager>();
+        sceneManager.manualMapTrigger = true;
         // manualMapTrigger is set and the private scenePools field is emptied while the copy is
         // still inactive.
-        Traverse.Create(manager_).Field("scenePools").SetValue(new SceneObjectPool[0]);
+        Traverse.Create(sceneManager).Field("scenePools").SetValue(new SceneObjectPool[0]);
 
         // Moving the copy to the root of the active hall scene activates it, and the now empty
         // holder is then destroyed.
@@ -148,8 +148,8 @@ internal static class HallBuilder
     {
         // Width and height round to 165 and 96, the same spans BuildShell uses for the hall.
         var map = new GameObject("TileMap") { tag = "TileMap" }.AddComponent<tk2dTileMap>();
-        map.width = Mathf.RoundToInt(165f);
-        map.height = Mathf.RoundToInt(96f);
+        map.width = Mathf.RoundToInt(HallLayout.Width);
+        map.height = Mathf.RoundToInt(HallLayout.Height);
     }
 
     /// <summary>Monte une boîte de collision standard.</summary>
@@ -169,21 +169,21 @@ internal static class HallBuilder
 
     private static void BuildShell(Transform parent)
     {
-        float spanX = 165f, spanY = 96f;
+        float spanX = HallLayout.Width, spanY = HallLayout.Height;
         float floor = HallLayout.FloorY(4), ceiling = HallLayout.CeilingY(1);
 
         // The block under the act 4 floor and the roof above the act 1 ceiling close the stack,
         // since act 1 sits highest; the side walls' inner faces are at x 8 and 157.
         Solid(parent, "Sous-sol", 0, -4, spanX, floor);
         Solid(parent, "Toit", 0, ceiling, spanX, spanY + 4);
-        Solid(parent, "Mur gauche", -4, 0, 8, spanY);
-        Solid(parent, "Mur droit", 157f, 0, spanX + 4, spanY);
+        Solid(parent, "Mur gauche", -4, 0, HallLayout.LeftWall, spanY);
+        Solid(parent, "Mur droit", HallLayout.RightWall, 0, spanX + 4, spanY);
 
         // Each slab fills from the ceiling of the act below up to the floor of the act above,
         // between x 19 and 146. This leaves 11-wide shafts at 8–19 and 146–157 linking the floors.
         for (int act = 1; act <= 3; act++)
-            Solid(parent, $"Dalle {act}-{act + 1}", 19f, HallLayout.CeilingY(act + 1),
-                  146f, HallLayout.FloorY(act));
+            Solid(parent, $"Dalle {act}-{act + 1}", HallLayout.CorridorLeft, HallLayout.CeilingY(act + 1),
+                  HallLayout.CorridorRight, HallLayout.FloorY(act));
 
         foreach (var side in HallLayout.Shafts)
         {
@@ -229,7 +229,7 @@ internal static class HallBuilder
         col.isTrigger = true;
         // The trigger spans from the act 4 floor to the act 1 ceiling and is 11 wide, the width of
         // a shaft gap.
-        col.size = new Vector2(11f, HallLayout.CeilingY(1) - HallLayout.FloorY(4));
+        col.size = new Vector2(HallLayout.ShaftWidth, HallLayout.CeilingY(1) - HallLayout.FloorY(4));
 
         var lockArea = go.AddComponent<CameraLockArea>();
         // In a shaft, camera X is pinned to that side's wall limit (positive Dir uses the right
@@ -250,7 +250,7 @@ internal static class HallBuilder
         door.SetActive(false);
         // The door stands on the act 1 floor; its 1.8-high trigger is centred 0.9 above, so its
         // bottom rests on the floor.
-        door.transform.position = new Vector3(29.5f, floor + 0.9f);
+        door.transform.position = new Vector3(HallLayout.EntranceX, floor + 0.9f);
         var col = door.AddComponent<BoxCollider2D>();
         col.isTrigger = true;
         col.size = new Vector2(3, 1.8f);

@@ -21,7 +21,7 @@ namespace SilkenPantheon.Hall
             { Dir = dir; }
 
         public string Name => Dir >= 0 ? "droite" : "gauche";
-        public float Landing => Dir >= 0 ? HallLayout.ShaftLeft : HallLayout.LeftShaftRight;
+        public float Landing => Dir >= 0 ? HallLayout.RightShaftLeft : HallLayout.LeftShaftRight;
         public float Outer => Dir >= 0 ? HallLayout.RightWall : HallLayout.LeftWall;
         /// <summary>
         /// Right: landing 146, cabin 146 to 152, band 152 to 157, call point 143. Left: landing 19,
@@ -52,13 +52,13 @@ namespace SilkenPantheon.Hall
         public const float CabinWidth = 6f;
         public const float LedgeBand = 5f;
         public const float ShaftWidth = 11f;
-        public const float ShaftLeft = RightWall - ShaftWidth;
-        public const float ShaftRight = RightWall;
+        public const float RightShaftLeft = RightWall - ShaftWidth;
+        public const float RightShaftRight = RightWall;
         public const float LeftShaftLeft = LeftWall;
         public const float LeftShaftRight = LeftWall + ShaftWidth;
 
         public const float CorridorLeft = LeftShaftRight;      // 19
-        public const float CorridorRight = ShaftLeft;          // 146
+        public const float CorridorRight = RightShaftLeft;     // 146
         public const float StatuesLeft = 42f;
         public const float StatuesRight = 140f;
 
