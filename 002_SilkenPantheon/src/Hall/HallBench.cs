@@ -61,11 +61,11 @@ internal static class HallBench
 
         // Casts 10 units down against the terrain layer only (mask 1 << 8). On a hit, the bench's
         // height over that point replaces the default: bench y 12.4 over ground 11.0 gives 1.4.
-        var shadow = Physics2D.Raycast(bench.transform.position, Vector2.down, 10f,
+        var ground = Physics2D.Raycast(bench.transform.position, Vector2.down, 10f,
                                        1 << HallBuilder.TerrainLayer);
         // Position relative du sol
-        if (shadow.collider != null)
-            heightAboveGround = bench.transform.position.y - shadow.point.y;
+        if (ground.collider != null)
+            heightAboveGround = bench.transform.position.y - ground.point.y;
 
         // Le modèle reste inactif, hors scène, jusqu'à sa pose dans le hall.
         var holder = new GameObject("SilkenPantheon Bench Template");
@@ -120,7 +120,7 @@ internal static class HallBench
         var pd = PlayerData.instance;
         if (pd is null || saved.Count == 0) return;
 
-        var put = 0;
+        var restored = 0;
         foreach (var kv in saved)
         {
             var info = typeof(PlayerData).GetField(kv.Key, BindingFlags.Public | BindingFlags.Instance);
@@ -128,12 +128,12 @@ internal static class HallBench
             // Equals handles nulls and compares boxed values by value.
             if (info is null || Equals(info.GetValue(pd), kv.Value)) continue;
             info.SetValue(pd, kv.Value);
-            put++;
+            restored++;
         }
         // Also removes the hall from the list of benches met, which adds one to the count that is
         // logged.
-        if (pd.scenesEncounteredBench != null && pd.scenesEncounteredBench.Remove("SilkenPantheon_Hall")) put++;
-        if (put > 0) Log.Info($"Banc du hall : {put} champ(s) de réapparition remis comme avant.");
+        if (pd.scenesEncounteredBench != null && pd.scenesEncounteredBench.Remove("SilkenPantheon_Hall")) restored++;
+        if (restored > 0) Log.Info($"Banc du hall : {restored} champ(s) de réapparition remis comme avant.");
     }
 
     /// <summary>Rétablit la réapparition quand le banc du hall l'a réécrite.</summary>

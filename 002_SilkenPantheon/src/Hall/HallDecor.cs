@@ -248,7 +248,7 @@ namespace SilkenPantheon.Hall
         /// </summary>
         private static float Seen(float y, float z)
         {
-            float eye = viewY ?? (float)y;
+            float eye = viewY ?? y;
             return eye + (y - eye) * (CameraDistance + z) / CameraDistance;
         }
 
@@ -259,8 +259,8 @@ namespace SilkenPantheon.Hall
         /// </summary>
         internal static float[] Joints()
         {
-            float left = 19f;
-            float right = 146f;
+            float left = HallLayout.CorridorLeft;
+            float right = HallLayout.CorridorRight;
             int bays = Mathf.Max(1, Mathf.RoundToInt((right - left) / 7.2f));
             var joints = new float[bays + 1];
             for (int i = 0; i <= bays; i++)
@@ -272,8 +272,8 @@ namespace SilkenPantheon.Hall
         {
             float floor = HallLayout.FloorY(act);
             float ceiling = HallLayout.CeilingY(act);
-            float xMin = 19f;
-            float xMax = 146f;
+            float xMin = HallLayout.CorridorLeft;
+            float xMax = HallLayout.CorridorRight;
             float midX = (xMin + xMax) / 2f;
             float spanX = xMax - xMin;
 
@@ -308,15 +308,15 @@ namespace SilkenPantheon.Hall
             var statues = HallLayout.StatueSlots(act);
             // Pitch is read from the first two statues, so the slots are taken as evenly spaced.
             // With fewer than two statues it falls back to 10.
-            float pitch = statues.Count > 1 ? statues[1].Item2.x - statues[0].Item2.x : 10f;
+            float pitch = statues.Count > 1 ? statues[1].top.x - statues[0].top.x : 10f;
             // Makes one column more than there are statues: half a pitch before each statue, plus
             // one half a pitch after the last. Example: statues at 30 and 42 with pitch 12 give
             // columns at 24, 36 and 48.
             for (int i = 0; i <= statues.Count; i++)
             {
                 float x = i < statues.Count
-                    ? statues[i].Item2.x - pitch / 2f
-                    : statues[statues.Count - 1].Item2.x + pitch / 2f;
+                    ? statues[i].top.x - pitch / 2f
+                    : statues[statues.Count - 1].top.x + pitch / 2f;
                 Column(t, x, floor, ceiling);
             }
             foreach ((BossEntry boss, Vector2 pos) in statues)
@@ -324,7 +324,7 @@ namespace SilkenPantheon.Hall
 
             // A faint beam hangs from the ceiling over the statues at indexes 1, 4, 7 and so on.
             for (int i = 1; i < statues.Count; i += 3)
-                HallKit.Put(t, Beam, new Vector3(statues[i].Item2.x, ceiling, 5f), 0.32f,
+                HallKit.Put(t, Beam, new Vector3(statues[i].top.x, ceiling, 5f), 0.32f,
                     false, 0f, Align.Top, new Color(1f, 0.9f, 0.78f, 0.14f), false);
 
             // Wide spacing (pitch > 11) gets two lamps a quarter pitch either side of each gap's
@@ -332,7 +332,7 @@ namespace SilkenPantheon.Hall
             // gets one lamp in every other gap.
             for (int i = 0; i < statues.Count - 1; i++)
             {
-                float gap = (statues[i].Item2.x + statues[i + 1].Item2.x) / 2f;
+                float gap = (statues[i].top.x + statues[i + 1].top.x) / 2f;
                 if (pitch > 11f)
                 {
                     HangingLantern(t, gap - pitch / 4f, ceiling, rng);
@@ -345,7 +345,7 @@ namespace SilkenPantheon.Hall
             }
             // A fixed extra lamp, hung straight from the ceiling rather than 0.4 above it as in
             // HangingLantern.
-            HangLamp(t, 36.5f, ceiling, 3.6f, 0.3f);
+            HangLamp(t, HallLayout.BenchX, ceiling, 3.6f, 0.3f);
 
             // Cover is half the width of a dark fade drawn at scale 2.2. Pieces start that far
             // inside xMin and repeat every 9 units while the whole piece still ends before xMax.
@@ -430,11 +430,10 @@ namespace SilkenPantheon.Hall
             // A missing sprite measures zero, and the strip is skipped.
             if (size.x <= 0f)
                 return;
-            // Despite the name, this is the width one piece takes when scaled to the strip's
-            // height. Example: a 4 × 2 native piece in a 1.5-tall strip is 3 wide, so a 127-unit
-            // span becomes 42 runs of about 3.02.
-            float height = size.x * (yMax - yMin) / size.y;
-            int runs = Mathf.Max(1, Mathf.RoundToInt((xMax - xMin) / height));
+            // The width one piece takes when scaled to the strip's height. Example: a 4 × 2 native
+            // piece in a 1.5-tall strip is 3 wide, so a 127-unit span becomes 42 runs of about 3.02.
+            float pieceWidth = size.x * (yMax - yMin) / size.y;
+            int runs = Mathf.Max(1, Mathf.RoundToInt((xMax - xMin) / pieceWidth));
             float each = (xMax - xMin) / runs;
             for (int i = 0; i < runs; i++)
             {
@@ -464,12 +463,12 @@ namespace SilkenPantheon.Hall
             // Put returns a renderer under a holder transform. Scaling and moving the holder keeps
             // the renderer's own offset within it.
             Transform holder = seen.transform.parent;
-            Vector3 foot = HallKit.VisibleBounds(seen).size;
+            Vector3 visible = HallKit.VisibleBounds(seen).size;
             // The ratio of box size to visible size makes the sprite fill the box exactly. The
             // 0.01 floor avoids dividing by zero on empty bounds.
             holder.localScale = Vector3.Scale(holder.localScale,
-                new Vector3((xMax - xMin) / Math.Max(foot.x, 0.01f),
-                            (yMax - yMin) / Math.Max(foot.y, 0.01f), 1f));
+                new Vector3((xMax - xMin) / Math.Max(visible.x, 0.01f),
+                            (yMax - yMin) / Math.Max(visible.y, 0.01f), 1f));
             // Measures again after scaling and re-centres on the box, so the fit does not depend
             // on where the sprite's pivot lies.
             Bounds got = HallKit.VisibleBounds(seen);
@@ -495,13 +494,13 @@ namespace SilkenPantheon.Hall
             return cached;
         }
 
-        private static void Column(Transform t, float x, float f, float c)
+        private static void Column(Transform t, float x, float floor, float ceiling)
         {
             // A 1.5-wide column from 0.3 below the floor to 0.6 above the ceiling. Its cap at the
             // foot is 0.3 wider and sits slightly in front at z 1.5.
-            Fit(t, WallB, x - 0.75f, x + 0.75f, f - 0.3f, c + 0.6f, 1.6f, flipX: false);
-            Fit(t, WallCap, x - 0.75f - 0.15f, x + 0.75f + 0.15f, f - 0.12f,
-                f + 1.1f, 1.5f);
+            Fit(t, WallB, x - 0.75f, x + 0.75f, floor - 0.3f, ceiling + 0.6f, 1.6f, flipX: false);
+            Fit(t, WallCap, x - 0.75f - 0.15f, x + 0.75f + 0.15f, floor - 0.12f,
+                floor + 1.1f, 1.5f);
         }
 
         private static void StatueSlot(Transform parent, BossEntry boss, Vector2 pos, System.Random rng)
@@ -579,20 +578,20 @@ namespace SilkenPantheon.Hall
 
         internal static void Wash(Transform t, string piece, Vector3 center, float width, float height, Color color)
         {
-            SpriteRenderer fog = HallKit.Put(t, piece, center, 1, false, 0f, Align.Center, color, false);
-            if (fog == null)
+            SpriteRenderer wash = HallKit.Put(t, piece, center, 1, false, 0f, Align.Center, color, false);
+            if (wash == null)
                 return;
             // Lowers the sorting order to at most -2 and never raises it, so washes stay behind
             // default-ordered pieces.
-            fog.sortingOrder = Mathf.Min(fog.sortingOrder, -2);
-            Transform holder = fog.transform.parent;
-            Vector3 size = fog.bounds.size;
+            wash.sortingOrder = Mathf.Min(wash.sortingOrder, HallKit.BackOrder);
+            Transform holder = wash.transform.parent;
+            Vector3 size = wash.bounds.size;
             holder.localScale = Vector3.Scale(holder.localScale,
                 new Vector3(width / Mathf.Max(size.x, 0.01f),
                             height / Mathf.Max(size.y, 0.01f), 1f));
             // Scaling moves the renderer's bounds, so the holder is shifted afterwards to land the
             // bounds centre on the requested point.
-            holder.position += center - fog.bounds.center;
+            holder.position += center - wash.bounds.center;
         }
 
         // ------------------------------------------------------------------

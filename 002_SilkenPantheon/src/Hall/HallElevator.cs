@@ -91,7 +91,7 @@ public sealed class HallElevator : MonoBehaviour
         // Plancher — collider largeur de cabine.
         // Plateforme à sens unique : se marche d'en haut, se traverse par
         // en dessous.
-        var floorGo = new GameObject("Plancher") { layer = 8 };
+        var floorGo = new GameObject("Plancher") { layer = HallBuilder.TerrainLayer };
         floorGo.transform.SetParent(cabin, false);
         floorGo.transform.localPosition = new Vector3(0f, -0.5f, 0f);
         var floor = floorGo.AddComponent<BoxCollider2D>();
@@ -114,12 +114,11 @@ public sealed class HallElevator : MonoBehaviour
             HallDecor.Block(cabin, "Plancher (visuel)",
                 p + new Vector3(0f, -0.45f, 0.05f), new Vector2(CabinWidth, 0.9f),
                 new Color(0.09f, 0.08f, 0.08f));
-        // Inside this loop, side is the ±1 multiplier and shadows the ShaftSide field.
-        foreach (float side in new[] { -1f, 1f })
+        foreach (float sign in new[] { -1f, 1f })
         {
             // Each post is inset 0.45 from a cabin edge. With a width of 6, half is 3 and the
             // posts stand at p.x ± 2.55.
-            float x = p.x + side * (half - 0.45f);
+            float x = p.x + sign * (half - 0.45f);
             HallDecor.Post(cabin, x, p.y - 0.05f, p.y + CageHeight - 0.15f, 0.3f);
         }
         HallDecor.Fit(cabin, "Belltown_floors_0001_1",
@@ -177,7 +176,7 @@ public sealed class HallElevator : MonoBehaviour
         Vector2 size, InteractableBase.PromptLabels label, float promptHeight = 3.6f)
         where T : InteractableBase
     {
-        var go = new GameObject(name) { layer = 13 };
+        var go = new GameObject(name) { layer = HallBuilder.DetectorLayer };
 
         // Inactif le temps de l'AddComponent : le composant ne se réveille
         // qu'une fois son collider et son marqueur en place.

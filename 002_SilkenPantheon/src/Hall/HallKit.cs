@@ -150,9 +150,8 @@ namespace SilkenPantheon.Hall
 
                     if (TestSandbox.Active)
                     {
-                        var p = Pieces[name];
                         Log.Info($"Kit : {name} shader={source.sharedMaterial?.shader?.name} " +
-                                 $"couleur={source.color} échelle={p.Scale} " +
+                                 $"couleur={source.color} échelle={Pieces[name].Scale} " +
                                  $"calque={SortingLayer.IDToName(source.sortingLayerID)}/{source.sortingOrder} " +
                                  $"z={source.transform.position.z:0.0}");
                     }
@@ -290,8 +289,8 @@ namespace SilkenPantheon.Hall
             int valid = Pieces.Values.Count(p => p.Sprite != null && p.Sprite.texture != null && p.Material != null && p.Material.shader != null);
             // Unity's overloaded == reports a destroyed object as null, so this counts cached
             // source sprites that have been destroyed while their copies remain.
-            int liveTex = SpriteCopies.Keys.Count(k => k == null);
-            return $"{valid}/{Pieces.Count} pièces valides, {liveTex}/{SpriteCopies.Count} originaux libérés";
+            int released = SpriteCopies.Keys.Count(k => k == null);
+            return $"{valid}/{Pieces.Count} pièces valides, {released}/{SpriteCopies.Count} originaux libérés";
         }
 
         // Remplace les sprites et matériaux d'un objet par leurs copies du kit.
@@ -321,7 +320,7 @@ namespace SilkenPantheon.Hall
             // RenderTextures and textures that are not Texture2D come back unchanged and uncached,
             // so a material can still point at a texture owned by the host scene.
             if (source == null || source is RenderTexture) return source;
-            if (TextureCopies.TryGetValue(source, out var done)) return done;
+            if (TextureCopies.TryGetValue(source, out var cached)) return cached;
             if (source is not Texture2D t2) return source;
 
             // Same size, format and mip count let Graphics.CopyTexture copy the whole mip chain on
@@ -343,7 +342,7 @@ namespace SilkenPantheon.Hall
         private static Material CopyMaterial(Material source)
         {
             if (source == null) return null;
-            if (MaterialCopies.TryGetValue(source, out var done)) return done;
+            if (MaterialCopies.TryGetValue(source, out var cached)) return cached;
 
             // The Material constructor copies the shader and its properties, but the texture slots
             // still point at host textures until they are replaced below.
@@ -361,7 +360,7 @@ namespace SilkenPantheon.Hall
         {
             // Only successful copies are cached, so a sprite that failed is examined again on
             // every call.
-            if (SpriteCopies.TryGetValue(source, out var done)) return done;
+            if (SpriteCopies.TryGetValue(source, out var cached)) return cached;
 
             // Null when the atlas is not a Texture2D, RenderTextures included.
             var tex = CopyTexture(source.texture) as Texture2D;
@@ -426,7 +425,7 @@ namespace SilkenPantheon.Hall
             float unrotated = reflect ? angle : -angle;
             // Anything within half a degree of upright and not mirrored is placed without a
             // correction.
-            bool excursion = reflect || Mathf.Abs(Mathf.DeltaAngle(unrotated, 0f)) > 0.5f;
+            bool needsCorrection = reflect || Mathf.Abs(Mathf.DeltaAngle(unrotated, 0f)) > 0.5f;
 
             // Rectangle entier englobant les UV ; le pivot est l'image de l'origine locale.
             float minX = Mathf.Floor(px.Min(p => p.x)), minY = Mathf.Floor(px.Min(p => p.y));
@@ -444,13 +443,13 @@ namespace SilkenPantheon.Hall
             // Positions are in pixels relative to the rect, the same pixels as the source UVs.
             // They are clamped because OverrideGeometry rejects points outside the rect, and the
             // triangle indices are reused unchanged.
-            var pivotUv = px.Select(p => new Vector2(Mathf.Clamp(p.x - r.x, 0f, r.width),
+            var vertices = px.Select(p => new Vector2(Mathf.Clamp(p.x - r.x, 0f, r.width),
                                          Mathf.Clamp(p.y - r.y, 0f, r.height))).ToArray();
-            copy.OverrideGeometry(pivotUv, tris);
+            copy.OverrideGeometry(vertices, tris);
 
             SpriteCopies[source] = copy;
             // Keyed by the copy, since that is the sprite Put finds in a Piece.
-            if (excursion) Corrections[copy] = (unrotated, reflect);
+            if (needsCorrection) Corrections[copy] = (unrotated, reflect);
             return copy;
         }
 

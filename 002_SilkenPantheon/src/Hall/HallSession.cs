@@ -61,10 +61,9 @@ public static class HallSession
         // must keep the name used by the patched method.
         var saveGame = AccessTools.Method(typeof(GameManager), nameof(GameManager.SaveGame),
             [typeof(int), typeof(Action<bool>), typeof(bool), typeof(AutoSaveName)]);
-        var block = new HarmonyMethod(typeof(HallSession), nameof(BlockSave));
         // A prefix that returns false makes Harmony skip the original method, which is how a save
         // is refused.
-        harmony.Patch(saveGame, prefix: block);
+        harmony.Patch(saveGame, prefix: new HarmonyMethod(typeof(HallSession), nameof(BlockSave)));
 
         var restore = AccessTools.Method(typeof(GameManager), nameof(GameManager.CreateRestorePoint),
             [typeof(int), typeof(AutoSaveName), typeof(Action<bool>)]);

@@ -155,12 +155,12 @@ internal sealed class HallStatue : MonoBehaviour
                 Tier chosen = tiers[choice];
                 if (FightLauncher == null)
                 {
-                    Log.Info($"Statue {Boss.id} : palier {chosen} choisi (moteur de combat au ticket T-6).");
+                    Log.Info($"Statue {Boss.id} : palier {chosen} choisi (sans moteur de combat).");
                     done();
                     return;
                 }
 
-                // FightLauncher receives done and calls it when the fight is over, which
+                // FightLauncher receives done and calls it before the fight starts, which
                 // re-enables the altar.
                 FightLauncher(Boss, chosen, done);
             }) == null)
@@ -267,9 +267,9 @@ internal sealed class HallStatue : MonoBehaviour
     /// <summary>Rebuilds every statue of the Hall.</summary>
     internal static void RebuildAll()
     {
-        foreach (HallStatue hall in FindObjectsByType<HallStatue>(FindObjectsSortMode.None))
+        foreach (HallStatue statue in FindObjectsByType<HallStatue>(FindObjectsSortMode.None))
         {
-            hall.Rebuild();
+            statue.Rebuild();
         }
     }
 
@@ -330,11 +330,11 @@ internal sealed class HallStatue : MonoBehaviour
         var picture = new GameObject("Portrait");
         picture.transform.SetParent(visual, false);
         picture.transform.position = new Vector3(pos.x, plinthTop - 0.05f, Depth);
-        var sprite = picture.AddComponent<SpriteRenderer>();
-        sprite.sprite = portrait;
-        sprite.sharedMaterial = HallKit.Plain();
-        sprite.color = color;
-        sprite.sortingOrder = 0;
+        var portraitRenderer = picture.AddComponent<SpriteRenderer>();
+        portraitRenderer.sprite = portrait;
+        portraitRenderer.sharedMaterial = HallKit.Plain();
+        portraitRenderer.color = color;
+        portraitRenderer.sortingOrder = 0;
         Vector3 size = portrait.bounds.size;
         // The portrait is scaled to fit both caps and is never enlarged more than 1.6 times. For a
         // 2 × 3 unit sprite, the scale is min(1.43, 2.3, 1.6) = 1.43.
@@ -342,7 +342,7 @@ internal sealed class HallStatue : MonoBehaviour
         picture.transform.localScale = new Vector3(scale, scale, 1f);
         // The renderer's bounds include the scale just set, so the returned top is the scaled
         // height.
-        return sprite.bounds.max.y;
+        return portraitRenderer.bounds.max.y;
     }
 
     /// <summary>The name plate over the statue, and the tier marks under the plinth.</summary>
@@ -382,14 +382,14 @@ internal sealed class HallStatue : MonoBehaviour
             // The marks sit 0.62 apart at x − 0.62, x and x + 0.62.
             mark.transform.position = new Vector3(pos.x + (degree - 1) * 0.62f, pos.y + 0.42f, 0.25f);
             mark.transform.localScale = Vector3.one * 0.34f;
-            var sprite = mark.AddComponent<SpriteRenderer>();
-            sprite.sprite = Diamond();
-            sprite.sharedMaterial = HallKit.Plain();
+            var markRenderer = mark.AddComponent<SpriteRenderer>();
+            markRenderer.sprite = Diamond();
+            markRenderer.sharedMaterial = HallKit.Plain();
             // A mark is lit when the best tier's value exceeds its index. A value of 2 lights the
             // first two marks.
-            sprite.color = (int)rank > degree ? MarkColors[degree] : Unearned;
-            sprite.sortingOrder = -1;
-            marks.Add(sprite);
+            markRenderer.color = (int)rank > degree ? MarkColors[degree] : Unearned;
+            markRenderer.sortingOrder = -1;
+            marks.Add(markRenderer);
         }
     }
 

@@ -178,12 +178,12 @@ namespace SilkenPantheon.Hall
 
             var cropped = new Texture2D(w, h, TextureFormat.RGBA32, false);
             cropped.name = (stone ? "SilkenPantheon Statue " : "SilkenPantheon Fiche ") + id;
-            // This buffer receives the output. Cut reads it only after the main loop, so it sees
+            // This buffer receives the output. Covered reads it only after the main loop, so it sees
             // the final alpha values.
             var px = new Color32[w * h];
 
             // A side counts as covered when more than 12% of its line is solidly opaque.
-            bool Cut(int x0, int y0, int dx, int dy, int span)
+            bool Covered(int x0, int y0, int dx, int dy, int span)
             {
                 // Example: a span of 100 needs at least 13 pixels with alpha above 128.
                 int covered = 0;
@@ -271,11 +271,11 @@ namespace SilkenPantheon.Hall
                 // bottom along rows maxY and minY. A covered side fades over 7% of the body's
                 // size. An uncovered side gets 0.0001, so its ratio clamps to 1 from the first
                 // pixel and the side stays sharp.
-                float fadeX = Cut(minX, minY, 0, 1, bh) ? bw * 0.07f : 0.0001f;
-                float fadeY = Cut(maxX, minY, 0, 1, bh) ? bw * 0.07f : 0.0001f;
-                float fadeTop = Cut(minX, maxY, 1, 0, bw) ? bh * 0.07f : 0.0001f;
+                float fadeLeft = Covered(minX, minY, 0, 1, bh) ? bw * 0.07f : 0.0001f;
+                float fadeRight = Covered(maxX, minY, 0, 1, bh) ? bw * 0.07f : 0.0001f;
+                float fadeTop = Covered(minX, maxY, 1, 0, bw) ? bh * 0.07f : 0.0001f;
                 // The bottom fades less on a statue than on a colour card.
-                float fadeBottom = Cut(minX, minY, 1, 0, bw)
+                float fadeBottom = Covered(minX, minY, 1, 0, bw)
                     ? bh * (stone ? 0.025f : 0.16f) : 0.0001f;
                 for (int y = minY; y <= maxY; y++)
                 {
@@ -283,11 +283,11 @@ namespace SilkenPantheon.Hall
                     {
                         // Each side's distance in pixels is divided by that side's fade width and
                         // clamped, and the smallest result wins. Example: with bw = 200 and a
-                        // covered left side, fadeX = 14, so the pixel at minX gets edge 1/14 and
+                        // covered left side, fadeLeft = 14, so the pixel at minX gets edge 1/14 and
                         // pixels 14 or more inside are untouched.
                         float edge = Mathf.Min(
-                            Mathf.Min(Mathf.Clamp01((x - minX + 1) / fadeX),
-                                      Mathf.Clamp01((maxX - x + 1) / fadeY)),
+                            Mathf.Min(Mathf.Clamp01((x - minX + 1) / fadeLeft),
+                                      Mathf.Clamp01((maxX - x + 1) / fadeRight)),
                             Mathf.Min(Mathf.Clamp01((maxY - y + 1) / fadeTop),
                                       Mathf.Clamp01((y - minY + 1) / fadeBottom)));
                         if (edge < 1f)
