@@ -70,10 +70,10 @@ internal static class FightScenario
         if (t.Failed) yield break;
 
         // Sans fichier de progression vierge, celui trouvé sur le disque repartirait avec la session.
-        var missionsDir = Progress.FileFor(Progress.Slot);
+        var progressFile = Progress.FileFor(Progress.Slot);
         // Removing the file and then reloading leaves every mark at None, so the first kill must
         // give exactly Attuned and not a mark left over from an earlier session.
-        if (System.IO.File.Exists(missionsDir)) System.IO.File.Delete(missionsDir);
+        if (System.IO.File.Exists(progressFile)) System.IO.File.Delete(progressFile);
         Progress.Reload();
         var savePath = System.IO.Path.Combine(TestSandbox.SaveDir, "user1.dat");
         // Read before any scene change, so the final comparison catches a write made at any point
@@ -128,11 +128,11 @@ internal static class FightScenario
         // Nullable: no value, or a value of zero or less, means the fight was not timed. The
         // record must match within 1e-3 s: with a win of 42.300 s, a record of 42.3004 passes and
         // 42.302 fails.
-        var won = PantheonFight.LastFightTime;
-        if (!won.HasValue || won.Value <= 0) t.Fail("victoire réelle sans temps de combat");
-        else if (Progress.BestTime(boss.id, Tier.Attuned) is not { } record || Mathf.Abs(record - won.Value) > 1e-3f)
-            t.Fail($"temps {won.Value:0.00} s non enregistré comme record ({Progress.BestTime(boss.id, Tier.Attuned)?.ToString() ?? "aucun"})");
-        else t.Step($"chrono : {PantheonFight.FormatTime(won.Value)}, record Attuned enregistré ; PV relevés : {Progress.SeenHp(boss.id)}");
+        var fightTime = PantheonFight.LastFightTime;
+        if (!fightTime.HasValue || fightTime.Value <= 0) t.Fail("victoire réelle sans temps de combat");
+        else if (Progress.BestTime(boss.id, Tier.Attuned) is not { } record || Mathf.Abs(record - fightTime.Value) > 1e-3f)
+            t.Fail($"temps {fightTime.Value:0.00} s non enregistré comme record ({Progress.BestTime(boss.id, Tier.Attuned)?.ToString() ?? "aucun"})");
+        else t.Step($"chrono : {PantheonFight.FormatTime(fightTime.Value)}, record Attuned enregistré ; PV relevés : {Progress.SeenHp(boss.id)}");
 
         reference = GameSnapshot.Current();
         // Simulated win: the boss flag or a journal kill is set without a fight, so this checks
@@ -454,7 +454,7 @@ internal static class FightScenario
             .First(s => s.Boss.id == boss.id);
         // Kept so the check after the return can require the statue to be exactly as open as it
         // was before.
-        var wasLit = statue.Unlocked;
+        var wasUnlocked = statue.Unlocked;
         var heroLeft = statue.Foot.x + 3f;
         // Hornet stands 3 units to the right of the statue's foot; the return check later expects
         // her back within 5 units of it.
@@ -536,28 +536,28 @@ internal static class FightScenario
             if (kill) PlayerData.instance.isInvincible = true;
             var bossGo = ArenaLoader.Find(boss.BossScene, boss.boss);
             if (bossGo != null) PutGrounded(hero, bossGo.transform.position.x - 3f, bossGo.transform.position.y);
-            var waited2 = 0f;
+            var hpWaited = 0f;
             // True when the boss object exists but has no HealthManager anywhere below it,
             // inactive ones included; such a boss's health cannot be scaled.
-            var pasvu = bossGo != null && bossGo.GetComponentInChildren<HealthManager>(true) == null;
+            var noHealthManager = bossGo != null && bossGo.GetComponentInChildren<HealthManager>(true) == null;
             var factor = Difficulty.Factor(boss, tier);
             // The 1.001 margin keeps a factor that is 1 up to rounding from counting as scaled.
             var scaled = factor > 1.001f;
-            // Item2 stays 0 until the mod reports a scaled value, so the wait lasts up to 20 s and
-            // only when scaling is expected.
-            while (scaled && !pasvu && PantheonFight.LastBossHp.Item2 == 0 && waited2 < 20f) { waited2 += Time.unscaledDeltaTime; yield return null; }
+            // LastBossHp.after stays 0 until the mod reports a scaled value, so the wait lasts up to
+            // 20 s and only when scaling is expected.
+            while (scaled && !noHealthManager && PantheonFight.LastBossHp.after == 0 && hpWaited < 20f) { hpWaited += Time.unscaledDeltaTime; yield return null; }
             var hp = PantheonFight.LastBossHp;
             if (!scaled)
             {
-                // An unscaled tier must leave Item2 at 0; any reported value means the boss's
+                // An unscaled tier must leave hp.after at 0; any reported value means the boss's
                 // health was changed anyway.
-                if (hp.Item2 != 0)
-                    t.Fail($"{label} : PV du boss modifiés alors qu'ils sont prévus pour l'aiguille au maximum ({hp.Item1} → {hp.Item2})");
+                if (hp.after != 0)
+                    t.Fail($"{label} : PV du boss modifiés alors qu'ils sont prévus pour l'aiguille au maximum ({hp.before} → {hp.after})");
             }
-            else if (pasvu) t.Step($"{label} : boss sans PV (mené par son automate), seuls les dégâts reçus changent");
-            else if (hp.Item2 != Difficulty.Hp(boss, tier, hp.Item1) || hp.Item2 != BossCard.TierHp(boss, tier))
-                t.Fail($"{label} : PV du boss {hp.Item1} → {hp.Item2}, attendus {Difficulty.Hp(boss, tier, hp.Item1)} (fiche : {BossCard.TierHp(boss, tier)})");
-            else t.Step($"{label} : PV du boss {hp.Item1} → {hp.Item2} (×{factor:0.00}), comme sur la fiche");
+            else if (noHealthManager) t.Step($"{label} : boss sans PV (mené par son automate), seuls les dégâts reçus changent");
+            else if (hp.after != Difficulty.Hp(boss, tier, hp.before) || hp.after != BossCard.TierHp(boss, tier))
+                t.Fail($"{label} : PV du boss {hp.before} → {hp.after}, attendus {Difficulty.Hp(boss, tier, hp.before)} (fiche : {BossCard.TierHp(boss, tier)})");
+            else t.Step($"{label} : PV du boss {hp.before} → {hp.after} (×{factor:0.00}), comme sur la fiche");
             yield return new WaitForSecondsRealtime(1.5f);
             yield return t.Capture($"{tier.ToString().ToLowerInvariant()}-arene", null);
 
@@ -590,21 +590,21 @@ internal static class FightScenario
             // Au retour, la caméra ne doit plus trembler : on mesure pendant une seconde la dérive de position
             // des gestionnaires de secousse.
             yield return new WaitForSecondsRealtime(2.5f);
-            var cameras = Object.FindObjectsByType<CameraShakeManager>(FindObjectsSortMode.None);
+            var shakeManagers = Object.FindObjectsByType<CameraShakeManager>(FindObjectsSortMode.None);
             // Each manager's local position is recorded as a rest point; the largest distance from
             // it over the next second is the drift, and more than 0.02 fails.
-            var restX = cameras.Select(m => m.transform.localPosition).ToArray();
+            var restPositions = shakeManagers.Select(m => m.transform.localPosition).ToArray();
             var drift = 0f;
             for (var watched = 0f; watched < 1f; watched += Time.unscaledDeltaTime)
             {
-                for (var i = 0; i < cameras.Length; i++) drift = Mathf.Max(drift, Vector3.Distance(cameras[i].transform.localPosition, restX[i]));
+                for (var i = 0; i < shakeManagers.Length; i++) drift = Mathf.Max(drift, Vector3.Distance(shakeManagers[i].transform.localPosition, restPositions[i]));
                 yield return null;
             }
             if (drift > 0.02f)
             {
                 // On failure, lists each manager's active shakes, read by reflection, and marks
                 // those set to persist through scenes.
-                var shakes = string.Join(" ; ", cameras.Select(m => $"{m.name} : " +
+                var shakes = string.Join(" ; ", shakeManagers.Select(m => $"{m.name} : " +
                     string.Join(", ", ((System.Collections.IEnumerable)AccessTools.Field(typeof(CameraShakeManager), "currentShakes").GetValue(m))
                         .Cast<object>().Select(tr => Traverse.Create(tr).Field("Shake").GetValue() + (Traverse.Create(tr).Field("PersistThroughScenes").GetValue<bool>() ? " (persistante)" : string.Empty)))));
                 var fsm = GameCameras.instance.cameraShakeFSM;
@@ -623,20 +623,20 @@ internal static class FightScenario
             var zone = gm.GetCurrentMapZoneEnum();
             // Looked up again rather than reusing the earlier statue, so the checks read the
             // statue present after the return.
-            var backAt = Object.FindObjectsByType<HallStatue>(FindObjectsSortMode.None).First(s => s.Boss.id == boss.id);
+            var statueAfter = Object.FindObjectsByType<HallStatue>(FindObjectsSortMode.None).First(s => s.Boss.id == boss.id);
             // A boss with an additive scene must have had it unloaded; if it is still loaded, the
             // return counts as incomplete.
-            var glow = !string.IsNullOrEmpty(boss.additive) && SceneManager.GetSceneByName(boss.additive).isLoaded;
+            var additiveLoaded = !string.IsNullOrEmpty(boss.additive) && SceneManager.GetSceneByName(boss.additive).isLoaded;
             // Null-conditional: with no area title instance, no boss title counts as shown.
-            var title = ManagerSingleton<AreaTitle>.UnsafeInstance?.gameObject.activeSelf ?? false;
+            var bossTitleShown = ManagerSingleton<AreaTitle>.UnsafeInstance?.gameObject.activeSelf ?? false;
             // Le hall doit être redevenu ce qu'il était : sa zone et l'absence de titre de boss ne se voient pas autrement.
-            if (backAt.Honored != (Progress.Best(boss.id) != Tier.None))
-                t.Fail($"{label} : lumière de la statue {backAt.Honored} pour la marque {Progress.Best(boss.id)}");
-            else if (backAt.Honored) t.Step($"{label} : statue illuminée (marque {Progress.Best(boss.id)})");
+            if (statueAfter.Honored != (Progress.Best(boss.id) != Tier.None))
+                t.Fail($"{label} : lumière de la statue {statueAfter.Honored} pour la marque {Progress.Best(boss.id)}");
+            else if (statueAfter.Honored) t.Step($"{label} : statue illuminée (marque {Progress.Best(boss.id)})");
             // Zone, statue state, controller, additive scene and boss title are checked together
             // and reported in one message.
-            if (zone != hallZone || backAt.Unlocked != wasLit || BossSceneController.Instance != null || glow || title)
-                t.Fail($"{label} : retour : zone {zone} (attendu {hallZone}), statue ouverte : {backAt.Unlocked} (avant : {wasLit}), contrôleur restant : {BossSceneController.Instance != null}, sous-scène restante : {glow}, titre de boss affiché : {title}");
+            if (zone != hallZone || statueAfter.Unlocked != wasUnlocked || BossSceneController.Instance != null || additiveLoaded || bossTitleShown)
+                t.Fail($"{label} : retour : zone {zone} (attendu {hallZone}), statue ouverte : {statueAfter.Unlocked} (avant : {wasUnlocked}), contrôleur restant : {BossSceneController.Instance != null}, sous-scène restante : {additiveLoaded}, titre de boss affiché : {bossTitleShown}");
             else t.Step($"{label} : hall à l'ambiance de Clochelle ({zone}), statue inchangée, arène libérée");
             yield return t.Capture($"{tier.ToString().ToLowerInvariant()}-retour", null);
         }
@@ -687,10 +687,10 @@ internal static class FightScenario
             }
             if (!battleStarted.Value)
             {
-                var control = Traverse.Create(battle);
+                var battleTr = Traverse.Create(battle);
                 t.Fail($"{label} : la bataille ne démarre pas (zone : {(trigger == null ? "aucune" : $"{trigger.GetType().Name} actif {trigger.enabled} déclencheur {trigger.isTrigger} {trigger.bounds}")}, " +
-                    $"Hornet {hero.transform.position} en place {hero.isHeroInPosition}, terminée {control.Field<bool>("completed").Value}, vague {battle.currentWave}, " +
-                    $"boucles {control.Field<int>("loopsUntilDeactivate").Value}, objet actif {battle.gameObject.activeInHierarchy}, chemin {battle.transform.parent?.name}/{battle.name}, drapeaux {battle.setPDBoolOnEnd}|{battle.setExtraPDBoolOnEnd})");
+                    $"Hornet {hero.transform.position} en place {hero.isHeroInPosition}, terminée {battleTr.Field<bool>("completed").Value}, vague {battle.currentWave}, " +
+                    $"boucles {battleTr.Field<int>("loopsUntilDeactivate").Value}, objet actif {battle.gameObject.activeInHierarchy}, chemin {battle.transform.parent?.name}/{battle.name}, drapeaux {battle.setPDBoolOnEnd}|{battle.setExtraPDBoolOnEnd})");
                 // On failure, logs every active FSM under the battle's root whose current state
                 // has outgoing transitions.
                 foreach (var m in battle.transform.root.GetComponentsInChildren<PlayMakerFSM>(false))
@@ -714,9 +714,9 @@ internal static class FightScenario
         // wake stays negative until the first hit lands; progressed is the time of the last hit
         // and starts at the time already spent.
         float wake = -1, progressed = waited;
-        var scatter = new List<string>();
+        var killedTargets = new List<string>();
         var arena = bossGo != null ? PantheonFight.Arena(bossGo.transform) : null;
-        bool sprang = false, forced = false;
+        bool hitUnwoken = false, forced = false;
         // Runs until the fight ends, an outcome is known, or waited reaches 75 s, at 0.5 s per
         // loop.
         while (PantheonFight.Active && PantheonFight.LastOutcome == null && waited < 75f)
@@ -727,25 +727,24 @@ internal static class FightScenario
             // reset, so the boss's own attacks never end the test.
             if (PlayerData.instance.health < PlayerData.instance.CurrentMaxHealth) PlayerData.instance.health = PlayerData.instance.CurrentMaxHealth;
             bossGo = ArenaLoader.Find(boss.BossScene, boss.boss);
-            var root = arena;
-            if (root != null)
-                foreach (var hm in Targets(root, hero))
+            if (arena != null)
+                foreach (var hm in Targets(arena, hero))
                 {
                     var hmTr = Traverse.Create(hm);
                     // A target counts as piercable when it is invincible but its private piercable
                     // flag is set or its invincibility is only from one direction; such hits use
                     // the Sharp special type, and other invincible targets are skipped.
                     var piercable = hm.IsInvincible && (hmTr.Field<bool>("piercable").Value || hm.InvincibleFromDirection != 0);
-                    // relief makes the loop hit without waiting for engagement once 12 s pass with
-                    // no hit.
-                    var relief = wake < 0 && waited > 12f;
+                    // wakeTimedOut makes the loop hit without waiting for engagement once 12 s pass
+                    // with no hit.
+                    var wakeTimedOut = wake < 0 && waited > 12f;
                     if (hm.isDead || hm.hp <= 0 || (hm.IsInvincible && !piercable)) continue;
                     // Tant que le combat n'est pas éveillé, seule une source menaçante est frappée ;
                     // passé 12 s, on frappe quand même.
-                    if (wake < 0 && !relief && !Engaged(hm)) continue;
-                    // sprang records that the first hit came from the 12 s timeout and not from an
+                    if (wake < 0 && !wakeTimedOut && !Engaged(hm)) continue;
+                    // hitUnwoken records that the first hit came from the 12 s timeout and not from an
                     // engaged source, which changes the final step message.
-                    if (wake < 0) { wake = waited; sprang = relief; }
+                    if (wake < 0) { wake = waited; hitUnwoken = wakeTimedOut; }
                     progressed = waited;
                     var start = hmTr.Field<int>("initHp").Value;
                     // Damage is ceil(max(initHp, hp) / 6), at least 1: with initHp 600 each hit
@@ -766,7 +765,7 @@ internal static class FightScenario
                     });
                     // A target killed by this hit is recorded with its initial health for the
                     // final report.
-                    if (hm.hp <= 0) scatter.Add($"{hm.name}({start})");
+                    if (hm.hp <= 0) killedTargets.Add($"{hm.name}({start})");
                 }
             // Boss sans HealthManager propre : on le frappe par ses relais de dégâts.
             if (bossGo != null && bossGo.GetComponent<HealthManager>() == null && waited > 3f)
@@ -777,7 +776,7 @@ internal static class FightScenario
                         MagnitudeMultiplier = 1f, Multiplier = 1f });
                     // Proxy hits, tried only after 3 s and only for a boss with no HealthManager
                     // of its own, also count as waking the fight and as progress, but never set
-                    // sprang.
+                    // hitUnwoken.
                     if (wake < 0) wake = waited;
                     progressed = waited;
                 }
@@ -792,8 +791,7 @@ internal static class FightScenario
                 var nearest = leftover.OrderBy(h => Vector2.Distance(h.transform.position, hero.transform.position)).FirstOrDefault();
                 if (nearest != null)
                 {
-                    var side = nearest.transform.position.x - 3f;
-                    PutGrounded(hero, side, nearest.transform.position.y);
+                    PutGrounded(hero, nearest.transform.position.x - 3f, nearest.transform.position.y);
                 }
                 progressed = waited;
             }
@@ -813,7 +811,7 @@ internal static class FightScenario
             waited += 0.5f;
         }
         // Shows at most 12 kills, followed by the total when there were more.
-        var killed = string.Join(", ", scatter.Take(12)) + (scatter.Count > 12 ? $" … ({scatter.Count})" : "");
+        var killed = string.Join(", ", killedTargets.Take(12)) + (killedTargets.Count > 12 ? $" … ({killedTargets.Count})" : "");
         // Never woken means no target was ever hit within the time limit; the logs below describe
         // the boss, its FSMs and what could activate it.
         if (wake < 0)
@@ -873,7 +871,7 @@ internal static class FightScenario
                     }
             }
         }
-        else t.Step($"{label} : boss {(sprang ? "frappé sans réveil observé" : "éveillé")} après {wake:0.0} s, issue après {waited:0.0} s (vaincus : {killed})");
+        else t.Step($"{label} : boss {(hitUnwoken ? "frappé sans réveil observé" : "éveillé")} après {wake:0.0} s, issue après {waited:0.0} s (vaincus : {killed})");
     }
 
     /// <summary>Sortie de l'arène sans avoir tué le boss, par la porte de l'entrée : rentre au hall et lâche le combat.</summary>

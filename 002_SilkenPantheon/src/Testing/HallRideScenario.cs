@@ -60,9 +60,9 @@ internal static class HallRideScenario
                     worst = Mathf.Max(worst, gap);
                     // Any frame-to-frame change above 0.001 counts as movement.
                     moved |= Mathf.Abs(cabin.position.y - lastY) > 0.001f;
-                    var now = Time.unscaledTime - start;
+                    var elapsed = Time.unscaledTime - start;
                     // Deux captures pendant le trajet.
-                    if (photo < 2 && now > 0.9f + photo * 1.1f)
+                    if (photo < 2 && elapsed > 0.9f + photo * 1.1f)
                     {
                         yield return t.Capture($"trajet-{elevator.Side.Name}-{from}-{target}-{++photo}");
                     }

@@ -289,10 +289,10 @@ internal static class HallScenario
         yield return WaitStill(elevator);
         yield return new WaitForSecondsRealtime(0.8f);
 
-        // footY is Hornet's centre above the target floor; Put leaves it at 1.3, e.g. floor 10
-        // gives y 11.3. A value from -0.5 to 3 counts as being on that floor.
-        float footY = hero.transform.position.y - HallLayout.FloorY(act);
-        if (elevator.Act != act || footY < -0.5f || footY > 3f)
+        // heightAboveFloor is Hornet's centre above the target floor; Put leaves it at 1.3, e.g.
+        // floor 10 gives y 11.3. A value from -0.5 to 3 counts as being on that floor.
+        float heightAboveFloor = hero.transform.position.y - HallLayout.FloorY(act);
+        if (elevator.Act != act || heightAboveFloor < -0.5f || heightAboveFloor > 3f)
         {
             t.Fail($"ascenseur vers {act} : cabine à {elevator.Act}, Hornet à y={hero.transform.position.y:0.0}");
             yield break;
@@ -342,14 +342,13 @@ internal static class HallScenario
             var v = f.GetValue(pd);
             // The string case must come before IEnumerable, because a string is enumerable too and
             // would otherwise be joined character by character with |.
-            string s = v switch
+            snap[f.Name] = v switch
             {
                 null => "null",
                 string text => text,
                 System.Collections.IEnumerable list => string.Join("|", list.Cast<object>().Select(o => o?.ToString() ?? "null")),
                 _ => JsonOrString(v)
             };
-            snap[f.Name] = s;
         }
         return snap;
     }

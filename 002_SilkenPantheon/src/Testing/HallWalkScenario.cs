@@ -140,7 +140,7 @@ internal static class HallWalkScenario
             FakeInput.Move = 0f;
             // The collider edge facing the wall; e.g. Dir -1, x 3.4 and half width 0.5 give 2.9,
             // and with Outer at 3 that is 0.1 past the wall, so it fails the 0.05 tolerance.
-            float bodyEdge = hero.transform.position.x + side.Dir * Half(hero);
+            float bodyEdge = hero.transform.position.x + side.Dir * HalfWidth(hero);
             if (side.Dir * (bodyEdge - side.Outer) > 0.05f)
                 t.Fail($"{side.Name} : Hornet entre dans le mur extérieur (bord {bodyEdge:0.00}, mur {side.Outer})");
             else t.Step($"{side.Name} : mur extérieur tenu (bord {bodyEdge:0.00})");
@@ -154,7 +154,7 @@ internal static class HallWalkScenario
     /// <summary>
     /// Half the collider's width in world units.
     /// </summary>
-    private static float Half(HeroController hero)
+    private static float HalfWidth(HeroController hero)
         => hero.GetComponent<Collider2D>().bounds.extents.x;
 
     /// <summary>Sole of her feet, not the centre of her body.</summary>

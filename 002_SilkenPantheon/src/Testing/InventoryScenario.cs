@@ -211,20 +211,20 @@ namespace SilkenPantheon.Testing
                 FakeInput.Press();
                 var top = y0;
                 var landX = x0;
-                var left = false;
+                var leftGround = false;
                 // The loop gives up after 2.5 s of unscaled time; a jump that never lands keeps
                 // landX at x0 and reports a reach of 0.
                 for (var s = 0f; s < 2.5f; s += Time.unscaledDeltaTime)
                 {
-                    var b = body.bounds.min.y;
-                    top = Mathf.Max(top, b);
+                    var feetY = body.bounds.min.y;
+                    top = Mathf.Max(top, feetY);
                     // The button is held 0.9 s for a full jump and 0.12 s on pass 3; once past
                     // that time, Release is called on every later frame.
                     if (s > (i == 3 ? 0.12f : 0.9f)) { FakeInput.Release(); }
                     // A landing only counts after the feet have first risen 0.3 above the start; a
                     // return to within 0.05 of y0 then marks the landing x.
-                    left |= b > y0 + 0.3f;
-                    if (left && b <= y0 + 0.05f) { landX = hero.transform.position.x; break; }
+                    leftGround |= feetY > y0 + 0.3f;
+                    if (leftGround && feetY <= y0 + 0.05f) { landX = hero.transform.position.x; break; }
                     yield return null;
                 }
                 // Input is reset after each pass, so the run axis and the button state do not
@@ -385,10 +385,10 @@ namespace SilkenPantheon.Testing
             }
             if (go == null) { t.Fail("objet introuvable : " + path); yield break; }
             // The object itself and all of its descendants are listed, inactive ones included.
-            foreach (var tr2 in go.GetComponentsInChildren<Transform>(true))
+            foreach (var node in go.GetComponentsInChildren<Transform>(true))
             {
-                Core.Log.Info($"[objet] {tr2.name} actif {tr2.gameObject.activeSelf} pos {tr2.position} calque {tr2.gameObject.layer} : " +
-                    string.Join(", ", tr2.GetComponents<Component>().Select(c => c?.GetType().Name)));
+                Core.Log.Info($"[objet] {node.name} actif {node.gameObject.activeSelf} pos {node.position} calque {node.gameObject.layer} : " +
+                    string.Join(", ", node.GetComponents<Component>().Select(c => c?.GetType().Name)));
             }
             foreach (var fsm in go.GetComponentsInChildren<PlayMakerFSM>(true))
             {

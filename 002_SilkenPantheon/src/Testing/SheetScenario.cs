@@ -78,8 +78,7 @@ namespace SilkenPantheon.Testing
                     var b = holder.bounds;
                     // An orthographic size is half the view height, so 0.55 times the largest side
                     // frames the sprite at 1.1 times its size, a 5% margin on each side.
-                    var span = Mathf.Max(b.size.x, b.size.y) * 0.55f;
-                    cam.orthographicSize = span;
+                    cam.orthographicSize = Mathf.Max(b.size.x, b.size.y) * 0.55f;
                     cam.aspect = 1f;
                     cam.transform.position = new Vector3(b.center.x, b.center.y, -10);
                     // Viewport y starts at the bottom, so row 0 takes y 0.75 to 1 and sits at the

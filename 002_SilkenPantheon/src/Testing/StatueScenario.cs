@@ -48,7 +48,7 @@ internal static class StatueScenario
     /// A heap object shared between the iterator and the FightLauncher lambda, which writes the
     /// launched boss and tier into it.
     /// </summary>
-    private sealed class Scene
+    private sealed class RunState
     {
         public string launched;
         public HallStatue first;
@@ -56,7 +56,7 @@ internal static class StatueScenario
 
     private static IEnumerator Body(AutoTest t, PantheonConfig config)
     {
-        var s = new Scene();
+        var state = new RunState();
         // Slot 1 : ses boss tués donnent les statues.
         yield return t.LoadSaveSlot(1);
         if (t.Failed) yield break;
@@ -100,19 +100,19 @@ internal static class StatueScenario
         if (unlocked.Count == 0) { t.Fail("aucune statue débloquée par la save de test"); yield break; }
 
         var hero = GameManager.instance.hero_ctrl;
-        s.first = unlocked[0];
-        var floorY = HallLayout.FloorY(s.first.Boss.act);
+        state.first = unlocked[0];
+        var floorY = HallLayout.FloorY(state.first.Boss.act);
         // The hero is first placed 7 units to the right of the statue and then 1.6 units away,
         // with a capture at each spot.
-        HallScenario.Put(hero, s.first.transform.position.x + 7f, floorY);
+        HallScenario.Put(hero, state.first.transform.position.x + 7f, floorY);
         yield return new WaitForSecondsRealtime(1.6f);
         yield return t.Capture("01-couloir");
-        HallScenario.Put(hero, s.first.transform.position.x + 1.6f, floorY);
+        HallScenario.Put(hero, state.first.transform.position.x + 1.6f, floorY);
         yield return new WaitForSecondsRealtime(1.6f);
         yield return t.Capture("02-statue-proche");
 
         // L'invite ouvre le menu des paliers ; l'annulation le referme.
-        s.first.Shrine.Interact();
+        state.first.Shrine.Interact();
         yield return new WaitForSecondsRealtime(0.6f);
         var menu = PantheonMenu.Current;
         // The later steps need the menu, so a missing or non-four-option menu stops the scenario.
@@ -127,7 +127,7 @@ internal static class StatueScenario
         if (PantheonMenu.Current != null) t.Fail("le menu ne se ferme pas à l'annulation");
 
         // La fiche du boss : image et PV.
-        s.first.Shrine.Interact();
+        state.first.Shrine.Interact();
         yield return new WaitForSecondsRealtime(0.6f);
         // Option 3 is expected to open the boss card.
         PantheonMenu.Current?.Choose(3);
@@ -136,7 +136,7 @@ internal static class StatueScenario
         if (card == null) t.Fail("la fiche du boss ne s'ouvre pas");
         else
         {
-            t.Step($"fiche de {s.first.Boss.id} : image {(card.Portrait ? card.Portrait.name : "absente")}, {string.Join(" | ", card.Rows.Skip(1).Select(r => string.Join(" ", r)))}");
+            t.Step($"fiche de {state.first.Boss.id} : image {(card.Portrait ? card.Portrait.name : "absente")}, {string.Join(" | ", card.Rows.Skip(1).Select(r => string.Join(" ", r)))}");
             // The first row is skipped, and each of the three remaining rows must have a second
             // cell that is not the unknown-value text.
             if (card.Portrait == null || card.Rows.Count != 4 ||
@@ -157,44 +157,44 @@ internal static class StatueScenario
         t.Step(unknown.Count == 0 ? $"PV connus pour les {BossRegistry.All.Count} boss" : "PV inconnus : " + string.Join(", ", unknown));
 
         var realLauncher = HallStatue.FightLauncher;
-        s.launched = null;
+        state.launched = null;
         // The stub records "id tier" and calls done at once, so choosing a tier runs no real
         // fight.
         HallStatue.FightLauncher = (b, tier, done) =>
         {
-            s.launched = $"{b.id} {tier}";
+            state.launched = $"{b.id} {tier}";
             done();
         };
-        s.first.Shrine.Interact();
+        state.first.Shrine.Interact();
         yield return new WaitForSecondsRealtime(0.6f);
         PantheonMenu.Current?.Choose(1);
         yield return new WaitForSecondsRealtime(0.6f);
         HallStatue.FightLauncher = realLauncher;
-        t.Step($"palier choisi ({s.launched}), invite rendue : {PantheonMenu.Current == null}");
-        if (s.launched == null) t.Fail("le choix du palier ne lance pas le combat");
+        t.Step($"palier choisi ({state.launched}), invite rendue : {PantheonMenu.Current == null}");
+        if (state.launched == null) t.Fail("le choix du palier ne lance pas le combat");
 
         // The test expects a higher tier to return true and a lower tier recorded afterwards to
         // return false.
-        var recordedSilver = Progress.Record(s.first.Boss.id, Tier.Ascended);
-        var recordedBronze = Progress.Record(s.first.Boss.id, Tier.Attuned);
+        var recordedSilver = Progress.Record(state.first.Boss.id, Tier.Ascended);
+        var recordedBronze = Progress.Record(state.first.Boss.id, Tier.Attuned);
         // After one frame, the statue is found again by boss id instead of reusing the old
         // reference.
         yield return null;
-        s.first = UnityEngine.Object.FindObjectsByType<HallStatue>(FindObjectsSortMode.None).First(x => x.Boss.id == s.first.Boss.id);
+        state.first = UnityEngine.Object.FindObjectsByType<HallStatue>(FindObjectsSortMode.None).First(x => x.Boss.id == state.first.Boss.id);
         // A mark counts as lit when its tint's red part is above 0.5, and Ascended must light
         // exactly two.
-        var lit = s.first.MarkTints.Count(c => c.r > 0.5f);
+        var lit = state.first.MarkTints.Count(c => c.r > 0.5f);
         t.Step($"marque argent : montée={recordedSilver}, bronze ensuite ignoré={!recordedBronze}, marques allumées={lit}");
         if (!recordedSilver || recordedBronze || lit != 2) t.Fail("marques incohérentes");
         // The file must contain the boss id mapped to 2.
-        if (!File.Exists(progressFile) || !File.ReadAllText(progressFile).Contains($"\"{s.first.Boss.id}\": 2"))
+        if (!File.Exists(progressFile) || !File.ReadAllText(progressFile).Contains($"\"{state.first.Boss.id}\": 2"))
             t.Fail("fichier de progression absent ou faux : " + progressFile);
         else
             t.Step("fichier " + Path.GetFileName(progressFile) + " : " + File.ReadAllText(progressFile).Replace("\r", "").Replace("\n", " "));
         // Reloading from disk proves the mark was saved and is not held only in memory.
         Progress.Reload();
-        t.Step("relu après rechargement : " + Progress.Best(s.first.Boss.id));
-        if (Progress.Best(s.first.Boss.id) != Tier.Ascended) t.Fail("marque perdue au rechargement");
+        t.Step("relu après rechargement : " + Progress.Best(state.first.Boss.id));
+        if (Progress.Best(state.first.Boss.id) != Tier.Ascended) t.Fail("marque perdue au rechargement");
         // With fewer than three unlocked statues the indices clamp; with one, both calls hit
         // unlocked[0], so Radiant and then Attuned go to the same boss.
         Progress.Record(unlocked[Mathf.Min(1, unlocked.Count - 1)].Boss.id, Tier.Radiant);
@@ -205,9 +205,9 @@ internal static class StatueScenario
         // 0.1 above.
         if (unlocked.Count >= 3)
         {
-            var pair = unlocked[1].Foot;
-            var other = unlocked[2].Foot;
-            hero.transform.position = new Vector3((pair.x + other.x) / 2f, pair.y + 0.1f, hero.transform.position.z);
+            var secondFoot = unlocked[1].Foot;
+            var thirdFoot = unlocked[2].Foot;
+            hero.transform.position = new Vector3((secondFoot.x + thirdFoot.x) / 2f, secondFoot.y + 0.1f, hero.transform.position.z);
             // Sans le HUD, pour la vitrine.
             var hud = GameCameras.instance.hudCamera;
             hud.enabled = false;
@@ -219,8 +219,8 @@ internal static class StatueScenario
         // Fichier de progression abîmé : marque oubliée, fichier gardé en .bad.
         File.WriteAllText(progressFile, "{ pas du json");
         Progress.Reload();
-        t.Step("fichier abîmé : marque lue " + Progress.Best(s.first.Boss.id) + ", copie .bad " + File.Exists(progressFile + ".bad"));
-        if (Progress.Best(s.first.Boss.id) != Tier.None || !File.Exists(progressFile + ".bad")) t.Fail("fichier abîmé mal géré");
+        t.Step("fichier abîmé : marque lue " + Progress.Best(state.first.Boss.id) + ", copie .bad " + File.Exists(progressFile + ".bad"));
+        if (Progress.Best(state.first.Boss.id) != Tier.None || !File.Exists(progressFile + ".bad")) t.Fail("fichier abîmé mal géré");
 
         // Le réglage dev « tout débloquer » : le carnet du joueur n'est pas touché.
         config.UnlockAllStatues.Value = true;

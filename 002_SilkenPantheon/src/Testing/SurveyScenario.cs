@@ -36,7 +36,7 @@ internal static class SurveyScenario
         foreach (var i in interactables)
         {
             var col = i.GetComponent<Collider2D>();
-            t.Step($"interactif {Path(i.transform)} {i.GetType().Name} en {Fmt(i.transform.position)} calque {i.gameObject.layer}"
+            t.Step($"interactif {PathOf(i.transform)} {i.GetType().Name} en {Fmt(i.transform.position)} calque {i.gameObject.layer}"
                 + $" collider {(col != null ? col.GetType().Name + " " + col.bounds.size.ToString("F1") : "-")}"
                 + $" label {i.InteractLabel}");
         }
@@ -50,7 +50,7 @@ internal static class SurveyScenario
         {
             if (sr.sprite == null) continue;
             if (!users.TryGetValue(sr.sprite, out var owners)) users[sr.sprite] = owners = new List<string>();
-            if (owners.Count < 3) owners.Add(Path(sr.transform) + " @" + Fmt(sr.transform.position));
+            if (owners.Count < 3) owners.Add(PathOf(sr.transform) + " @" + Fmt(sr.transform.position));
         }
         // Every loaded Sprite is listed, not only the room's. Unused ones end with an empty owner
         // field, and the tab-separated lines are sorted as whole strings, so by name first.
@@ -58,7 +58,7 @@ internal static class SurveyScenario
             .Select(sp => $"{sp.name}\t{(sp.texture != null ? sp.texture.name : "-")}\t{sp.rect.width:0}x{sp.rect.height:0}\t"
                 + (users.TryGetValue(sp, out var owners) ? string.Join(" | ", owners) : ""))
             .OrderBy(l => l);
-        File.WriteAllLines(System.IO.Path.Combine(t.OutDir, "sprites.txt"), lines);
+        File.WriteAllLines(Path.Combine(t.OutDir, "sprites.txt"), lines);
 
         // Les sols : une rangée de départs, une descente par raycast.
         var floors = new List<Vector2>();
@@ -101,5 +101,5 @@ internal static class SurveyScenario
     /// <summary>
     /// Builds the hierarchy path from the root down, joined with "/".
     /// </summary>
-    private static string Path(Transform tr) => tr.parent == null ? tr.name : Path(tr.parent) + "/" + tr.name;
+    private static string PathOf(Transform tr) => tr.parent == null ? tr.name : PathOf(tr.parent) + "/" + tr.name;
 }

@@ -60,7 +60,7 @@ internal static class UnlockScenario
         var savePath = Path.Combine(TestSandbox.SaveDir, "user1.dat");
         // The save bytes are read before the unlocker runs; they are the reference the backup file
         // must match byte for byte.
-        var save = File.ReadAllBytes(savePath);
+        var saveBefore = File.ReadAllBytes(savePath);
         // This snapshot and the counts below are the baseline for the completeness checks and the
         // field diff further down.
         var before = GameSnapshot.Current();
@@ -86,21 +86,21 @@ internal static class UnlockScenario
         {
             // Collects each distinct transition event name from FSMs on objects whose name starts
             // with Health, capped at 80 entries, and only logs them.
-            var masques = slide.GetComponentsInChildren<PlayMakerFSM>(true)
+            var maskTransitions = slide.GetComponentsInChildren<PlayMakerFSM>(true)
                 .Where(m => m.gameObject.name.StartsWith("Health", StringComparison.Ordinal))
                 .SelectMany(m => m.FsmStates.SelectMany(st => st.Transitions)
                                              .Select(tr => $"{m.gameObject.name}/{m.FsmName}:{tr.EventName}"))
                 .Distinct().Take(80);
-            Log.Info("[relevé] masques : " + string.Join(", ", masques));
+            Log.Info("[relevé] masques : " + string.Join(", ", maskTransitions));
             // Only active transforms are counted, and the trailing space in the prefix keeps an
             // object named just Health out; the count is reported beside max health, not checked.
-            var icones = slide.GetComponentsInChildren<Transform>(false)
+            var maskIcons = slide.GetComponentsInChildren<Transform>(false)
                 .Count(tr => tr.name.StartsWith("Health ", StringComparison.Ordinal));
-            t.Step($"masques affichés : {icones} (PV max {PlayerData.instance.maxHealth})");
+            t.Step($"masques affichés : {maskIcons} (PV max {PlayerData.instance.maxHealth})");
         }
 
         // La copie : présente et identique à la save d'avant le déblocage.
-        if (!File.Exists(backup) || !File.ReadAllBytes(backup).SequenceEqual(save))
+        if (!File.Exists(backup) || !File.ReadAllBytes(backup).SequenceEqual(saveBefore))
             t.Fail($"copie de la save absente ou différente : {backup}");
         else
             t.Step($"copie de la save identique : {Path.GetFileName(backup)}");
