@@ -113,7 +113,7 @@ public static class PantheonFight
     internal static bool LastTimeRecord { get; private set; }
 
     /// <summary>Le combat est terminé et le chrono replié : l'écran peut s'afficher.</summary>
-    internal static event System.Action TimerFinished;
+    internal static event Action TimerFinished;
     /// <summary>
     /// -1 means not frozen. Otherwise it holds the elapsed value at the moment every peer went
     /// down, and it returns to -1 if a peer comes back.
@@ -227,7 +227,7 @@ public static class PantheonFight
 
         // The statue's callback is invoked before Start and whether or not Start accepts the
         // fight.
-        SilkenPantheon.Hall.HallStatue.FightLauncher = (boss, tier, done) =>
+        HallStatue.FightLauncher = (boss, tier, done) =>
         {
             done();
             Start(boss, tier);
@@ -732,7 +732,7 @@ public static class PantheonFight
             {
                 // Reads the manager's private list of current shakes; managers with no list or an
                 // empty one are skipped.
-                if (ShakeList.GetValue(manager) is not System.Collections.IList live || live.Count == 0) continue;
+                if (ShakeList.GetValue(manager) is not IList live || live.Count == 0) continue;
                 var stop = live.GetType().GetGenericArguments()[0].GetMethod("StopVibration");
                 foreach (object entry in live) stop?.Invoke(entry, null);
                 live.Clear();
@@ -960,7 +960,7 @@ public static class PantheonFight
             // The script waits at least 1 s after arrival and until the hero is placed in the
             // scene.
             if (hero != null && hero.isHeroInPosition && (anywhere ||
-                    UnityEngine.Mathf.Abs(hero.transform.position.x - bossGo.transform.position.x) < 14f)
+                    Mathf.Abs(hero.transform.position.x - bossGo.transform.position.x) < 14f)
                 && waited >= 1f)
             {
                 string[] step = steps[current];
@@ -1453,7 +1453,7 @@ public static class PantheonFight
     /// <summary>
     /// Cheat invincibility state from before the first ApplyGodMode call; null when none is saved.
     /// </summary>
-    private static System.Nullable<CheatManager.InvincibilityStates> cheatBefore;
+    private static CheatManager.InvincibilityStates? cheatBefore;
 
     /// <summary>
     /// Saves the original state only the first time, so later changes within the fight never

@@ -118,6 +118,6 @@ namespace SilkenPantheon.Core
         /// Every key the mod defines, for the startup completeness check: a
         /// missing translation must be loud, not shown as "[KEY]" mid-game and
         /// missed in testing.
-        public static System.Collections.Generic.IEnumerable<string> Keys => Entries.Keys;
+        public static IEnumerable<string> Keys => Entries.Keys;
     }
 }
